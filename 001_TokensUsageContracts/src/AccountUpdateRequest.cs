@@ -1,0 +1,13 @@
+namespace TokensUsage.Contracts;
+
+/// <summary>
+/// Null fields mean unchanged; ClearWeeklyReset is needed because null cannot express removing the
+/// reset.
+/// </summary>
+public sealed record AccountUpdateRequest(
+    string? Label,
+    AccountPlan? Plan,
+    int? WeeklyResetDay = null,
+    int? WeeklyResetMinute = null,
+    bool ClearWeeklyReset = false
+);

@@ -1,0 +1,7 @@
+namespace TokensUsage.Contracts;
+
+public enum BudgetPeriod
+{
+  Daily,
+  Monthly,
+}

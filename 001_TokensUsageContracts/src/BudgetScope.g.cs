@@ -1,0 +1,7 @@
+namespace TokensUsage.Contracts;
+
+public enum BudgetScope
+{
+  Global,
+  Project,
+}

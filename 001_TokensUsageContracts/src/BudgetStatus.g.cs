@@ -1,0 +1,8 @@
+namespace TokensUsage.Contracts;
+
+public enum BudgetLevel
+{
+  Ok,
+  Warning,
+  Exceeded,
+}

@@ -1,0 +1,11 @@
+namespace TokensUsage.Contracts;
+
+public enum CollectionState
+{
+  Starting,
+  Importing,
+  Idle,
+  Scanning,
+  FolderNotFound,
+  Error,
+}

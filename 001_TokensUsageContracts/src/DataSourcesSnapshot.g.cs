@@ -1,0 +1,8 @@
+namespace TokensUsage.Contracts;
+
+public enum DataSourceTool
+{
+  ClaudeCode,
+  Pi,
+  Codex,
+}

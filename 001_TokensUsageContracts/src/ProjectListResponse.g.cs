@@ -1,0 +1,3 @@
+namespace TokensUsage.Contracts;
+
+public sealed record ProjectListResponse(IReadOnlyList<ProjectItem> Items);
