@@ -5,8 +5,8 @@ namespace TokensUsage.Contracts;
 /// reset.
 /// </summary>
 public sealed record AccountUpdateRequest(
-    string? Label,
-    AccountPlan? Plan,
+    string? Label = null,
+    AccountPlan? Plan = null,
     int? WeeklyResetDay = null,
     int? WeeklyResetMinute = null,
     bool ClearWeeklyReset = false

@@ -27,5 +27,5 @@ public sealed record DataSourceCreateRequest(
 /// from the request.
 /// </summary>
 public sealed record DataSourceUpdateRequest(
-    string? Label,
-    bool? Enabled);
+    string? Label = null,
+    bool? Enabled = null);

@@ -9,4 +9,8 @@ public sealed record HealthResponse(
     string Status,
     string Version,
     string DeviceName,
-    DateTimeOffset StartedAt);
+    DateTimeOffset StartedAt)
+{
+    /// <summary>The status text of a healthy Probe.</summary>
+    public const string OkStatus = "ok";
+}

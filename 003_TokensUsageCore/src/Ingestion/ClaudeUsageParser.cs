@@ -116,8 +116,8 @@ public static partial class ClaudeUsageParser
         var metadata = new UsageEvent(
             Source: "claude-local",
             EventKey: Hash($"claude-request|{sessionId}|{messageId}"),
-            TotalTokens: tokens.Total,
-            OccurredAt: timestamp,
+            Revision: tokens.Total,
+            Timestamp: timestamp,
             SessionId: sessionId,
             RequestId: requestId,
             Model: model,
@@ -128,14 +128,14 @@ public static partial class ClaudeUsageParser
             WebSearchRequests: ReadWebSearchRequests(usage),
             Effort: ReadText(root, "perTurnEffort", MaximumIdLength)
                 ?? ReadText(root, "effort", MaximumIdLength),
-            WorkingDirectory: ReadText(root, "cwd", MaximumPathLength),
+            ProjectPath: ReadText(root, "cwd", MaximumPathLength),
             GitBranch: ReadText(root, "gitBranch", MaximumPathLength),
             IsSidechain: root.TryGetProperty("isSidechain", out var sidechain)
                 && sidechain.ValueKind == JsonValueKind.True,
             AgentId: ReadText(root, "agentId", MaximumIdLength),
             AttributionAgent: ReadText(root, "attributionAgent", MaximumIdLength),
             ClientVersion: ReadText(root, "version", MaximumIdLength),
-            ReportedCost: reportedCost,
+            ReportedCostUsd: reportedCost,
             Provider: "anthropic");
 
         return ParseResult.FromUsage(metadata);

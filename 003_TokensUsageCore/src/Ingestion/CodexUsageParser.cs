@@ -200,8 +200,8 @@ public sealed partial class CodexUsageParser
         var metadata = new UsageEvent(
             Source: "codex-local",
             EventKey: Hash(eventIdentity),
-            TotalTokens: tokens.Total,
-            OccurredAt: timestamp,
+            Revision: tokens.Total,
+            Timestamp: timestamp,
             SessionId: _sessionId,
             RequestId: null,
             Model: _model,
@@ -211,13 +211,13 @@ public sealed partial class CodexUsageParser
             InferenceGeo: null,
             WebSearchRequests: 0,
             Effort: _effort,
-            WorkingDirectory: _cwd ?? _firstTurnCwd,
+            ProjectPath: _cwd ?? _firstTurnCwd,
             GitBranch: null,
             IsSidechain: false,
             AgentId: null,
             AttributionAgent: null,
             ClientVersion: _clientVersion,
-            ReportedCost: null,
+            ReportedCostUsd: null,
             Provider: _provider);
 
         return ParseResult.FromUsage(metadata);

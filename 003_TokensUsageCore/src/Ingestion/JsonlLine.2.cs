@@ -1,11 +1,6 @@
 namespace TokensUsage.Core.Ingestion;
 
 /// <summary>
-/// A line ends up as usage, as deliberately ignored, or as malformed.
-/// </summary>
-public enum ParseOutcome { Usage, Ignored, Malformed }
-
-/// <summary>
 /// These strings explain why a line got its outcome, so renaming one changes what callers see.
 /// </summary>
 public static class ParseReasons

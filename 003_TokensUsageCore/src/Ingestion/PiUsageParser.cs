@@ -124,7 +124,9 @@ public static partial class PiUsageParser
             + "|" + counts.CacheWrite1h;
         return ParseResult.FromUsage(new UsageEvent(
             "pi-local", Hash(identity), counts.Total, timestamp, context.SessionId,
-            kind == "message" ? responseId : null, model, counts, Cwd: context.Cwd,
+            kind == "message" ? responseId : null, model, counts, Speed: null, ServiceTier: null,
+            InferenceGeo: null, WebSearchRequests: 0, Effort: null, ProjectPath: context.Cwd, GitBranch: null,
+            IsSidechain: false, AgentId: null, AttributionAgent: null, ClientVersion: null,
             Provider: provider, ReportedCostUsd: cost));
     }
 

@@ -216,7 +216,7 @@ public sealed class PricingCalculator
                     components.CacheWriteUnspecified + components.WebSearch;
 
         // Any caveat downgrades the result; Exact means no reason was recorded.
-        var status = reasons.Count == 0 ? CostStatus.Exact : CostStatus.Estimated;
+        var status = reasons.Count == 0 ? CostStatus.Priced : CostStatus.Estimated;
         return new CostResult(status, total, components, multiplier, rateKey, reasons, version, rates);
     }
 
