@@ -165,6 +165,62 @@ public sealed partial class ProviderPricing
         ["sun"] = DayOfWeek.Sunday
     };
 
+    private static ProviderPricing Build(ProviderFile? file)
+    {
+        if (file is null)
+        {
+            throw new PricingException("The pricing file is empty.");
+        }
+
+        if (file.Provider is null || !ProviderNameRegex().IsMatch(file.Provider))
+        {
+            throw new PricingException("Field 'provider' must be a lower-case provider name.");
+        }
+
+        if (string.IsNullOrWhiteSpace(file.Version))
+        {
+            throw new PricingException("Field 'version' is missing.");
+        }
+
+        if (string.IsNullOrWhiteSpace(file.Source))
+        {
+            throw new PricingException("Field 'source' is missing.");
+        }
+
+        var checkedOn = ParseDate(file.CheckedOn, "checked_on");
+        var modifiers = BuildModifiers(file.Modifiers);
+        var peak = file.PeakSchedule is null ? null : BuildPeak(file.PeakSchedule);
+        var models = (file.Models ?? [])
+            .Select(m => BuildModel(m, file.Modifiers?.InferenceGeoUs is not null, peak))
+            .ToList();
+        CheckValidity(models);
+        var names = BuildNames(models);
+        return new ProviderPricing(file.Provider, file.Version, file.Source, checkedOn, file.Notes ?? "",
+            modifiers, peak, models, names);
+    }
+
+    /// <summary>A rates block in USD per million tokens; cache_write_5m and cache_write_1h come together or not at all.</summary>
+    private static (RateSet Rates, bool HasCacheWrite) ToRates(RateFile? file, string field)
+    {
+        if (file is null)
+        {
+            throw new PricingException("Field '" + field + "' is missing.");
+        }
+
+        var input = NonNegative(file.Input, field + ".input");
+        var output = NonNegative(file.Output, field + ".output");
+        var cacheRead = file.CacheRead is null ? 0m : NonNegative(file.CacheRead, field + ".cache_read");
+        if ((file.CacheWrite5m is null) != (file.CacheWrite1h is null))
+        {
+            throw new PricingException("Field '" + field + "' must have both cache_write_5m and cache_write_1h, or neither.");
+        }
+
+        var hasCacheWrite = file.CacheWrite5m is not null;
+        var write5m = hasCacheWrite ? NonNegative(file.CacheWrite5m, field + ".cache_write_5m") : 0m;
+        var write1h = hasCacheWrite ? NonNegative(file.CacheWrite1h, field + ".cache_write_1h") : 0m;
+        return (new RateSet(input, output, cacheRead, write5m, write1h), hasCacheWrite);
+    }
+
     private static PricingModifiers BuildModifiers(ModifiersFile? file) =>
         new(
             file?.InferenceGeoUs is null ? 1m : Positive(file.InferenceGeoUs, "modifiers.inference_geo_us"),

@@ -375,23 +375,17 @@ public sealed partial class ReferencePrices
             .ToList();
 
         var price = new ModelPrice(
-            Key: key,
-            EffectiveFrom: DateOnly.MinValue,
-            EffectiveTo: null,
-            Estimated: false,
-            Standard: rates,
-            Priority: null,
-            PromptTiers: tiers,
-            ImageOutput: null,
-            RegionPrefixes: Array.Empty<string>(),
-            // The JSON carries no 5m-vs-1H TTL shape flag (that is an 8.10.4 input), so the
-            // flat write rate is explicitly one-hour behind a flag already named 5m: reading
-            // it as an honest 5m would underbid the cost of a tier this catalog cannot say.
-            CacheWrite5mIsDedicated: false,
-            // From the separate field only — never "absent means 1H". A model that prices
-            // 1H off `cache_creation_input_token_cost` alone is not TTL-aware, and
-            // BaseCost.Total keeps it off the 1H component by that absence.
-            CacheWrite1hIsDedicated: cacheWrite5mSeparate);
+            Id: key,
+            ValidFrom: DateOnly.MinValue,
+            ValidTo: null,
+            UsMultiplierApplies: false,
+            Rates: rates,
+            Fast: null,
+            Tiers: tiers,
+            PeakRates: null,
+            Aliases: Array.Empty<string>(),
+            HasCacheWrite: cacheWrite5mSeparate,
+            Note: "");
 
         return new Entry(provider, price, hasCacheRead);
     }
