@@ -68,7 +68,7 @@ internal static class PricingEndpoints
     }
 
     // Day names indexed Monday(0)–Sunday(6); DayOfWeek.Sunday (0) maps to index 6.
-    private static readonly string[] DayNames = ["mon", "tue", "wed", "thu", "fri", "sat", "sun"];
+    private static readonly string[] DayNames = ["MON", "TUE", "WED", "THU", "FRI", "SAT", "SUN"];
 
     /// <summary>
     /// Upcoming means ValidFrom strictly after today's UTC date. A price starting today is
