@@ -83,7 +83,7 @@ public partial class ActivityCalendarCard : IDisposable
             return;
         }
         result = outcome;
-        data = outcome.Status is ApiStatus.Ready && outcome.Value is { } response
+        data = outcome.Status is ApiStatus.Ok && outcome.Value is { } response
             ? Build(window, response)
             : null;
         // The SVG is built once per load or measure switch, not on every render.

@@ -38,8 +38,8 @@ public class PeriodSelector : ComponentBase
     private static readonly PeriodPreset[] Presets =
     [
         PeriodPreset.Today,
-        PeriodPreset.Week,
-        PeriodPreset.Month,
+        PeriodPreset.Last7Days,
+        PeriodPreset.MonthToDate,
         PeriodPreset.All,
     ];
 

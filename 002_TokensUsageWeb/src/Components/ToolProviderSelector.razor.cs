@@ -41,7 +41,7 @@ public class ToolProviderSelector : ComponentBase, IDisposable
         {
             // Appending the current tool keeps a remembered selection in the list even when no
             // source offers it; OfType drops the null it adds when nothing is selected.
-            var names = State.Sources.Select(s => s.Tool.ToString()).OfType<string>().Append(State.CurrentTool);
+            var names = State.Sources.Select(s => s.Tool.ToString()).Append(State.CurrentTool).OfType<string>();
             return names.Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList();
         }
     }

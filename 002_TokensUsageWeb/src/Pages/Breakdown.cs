@@ -20,7 +20,7 @@ public class Breakdown : ComponentBase, IDisposable
     private static readonly BreakdownDimension[] Dimensions =
     [
         BreakdownDimension.Project, BreakdownDimension.Model,
-        BreakdownDimension.Client, BreakdownDimension.Day, BreakdownDimension.Client_Project
+        BreakdownDimension.Tool, BreakdownDimension.Day, BreakdownDimension.ToolProject
     ];
 
     // Expanded parents, keyed by row key. Cleared whenever a new load starts.

@@ -336,7 +336,7 @@ public partial class CollectionStatus : ComponentBase, IDisposable
     }
 
     private static bool IsActive(CollectionState state)
-        => state is CollectionState.Running or CollectionState.Backfilling or CollectionState.ScanQueued;
+        => state is CollectionState.Starting or CollectionState.Importing or CollectionState.Scanning;
 
     private async Task LoadAsync(bool silent)
     {
@@ -371,7 +371,7 @@ public partial class CollectionStatus : ComponentBase, IDisposable
     /// <summary>Whether a finished source read files and ignored lines, yet its configured source
     /// holds no recognized requests, so the owner gets a note next to the unchanged totals.</summary>
     private bool ShowNoUsageRecognized(SourceCollectionStatus s)
-        => s.Tool is DataSourceTool.Codex or DataSourceTool.Gemini
+        => s.Tool is DataSourceTool.Codex
            && !IsActive(s.State)
            && s.FilesProcessed > 0
            && s.LinesIgnored > 0
@@ -2481,7 +2481,7 @@ public partial class CollectionStatus : ComponentBase, IDisposable
                 card.CloseElement();
                 // The bar shows only during backfill and only with a known total. Other states
                 // show the text status alone.
-                if (s.State == CollectionState.Backfilling && s.FilesTotal > 0)
+                if (s.State == CollectionState.Importing && s.FilesTotal > 0)
                 {
                     // The multiplication is done in `long` so a large file count cannot overflow
                     // `int`. For example, 37 of 120 files gives 3700 / 120 = 30 percent. The clamp

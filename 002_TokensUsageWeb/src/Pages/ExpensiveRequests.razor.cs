@@ -19,10 +19,10 @@ public class ExpensiveRequests : ComponentBase, IDisposable
 
     private static readonly ExpensiveFilter[] Filters =
     [
-        ExpensiveFilter.AllCriteria,
+        ExpensiveFilter.All,
         ExpensiveFilter.CacheWrite1h,
-        ExpensiveFilter.Fast,
-        ExpensiveFilter.HaikuOverThreshold,
+        ExpensiveFilter.FastMode,
+        ExpensiveFilter.HaikuOver100k,
     ];
 
     private ApiResult<ExpensiveRequestsResponse>? result;
@@ -53,13 +53,13 @@ public class ExpensiveRequests : ComponentBase, IDisposable
 
     /// <summary>
     /// TryParse also accepts numeric strings such as "42" that match no member. IsDefined rejects
-    /// those, so any unknown value falls back to AllCriteria.
+    /// those, so any unknown value falls back to All.
     /// </summary>
     private ExpensiveFilter Filter =>
         Enum.TryParse<ExpensiveFilter>(FilterQuery, true, out var parsed)
         && Enum.IsDefined(parsed)
             ? parsed
-            : ExpensiveFilter.AllCriteria;
+            : ExpensiveFilter.All;
 
     private static string CalcId(int rank) => $"calc-{rank}";
 
@@ -198,7 +198,7 @@ public class ExpensiveRequests : ComponentBase, IDisposable
     {
         Navigation.NavigateTo(Navigation.GetUriWithQueryParameters(new Dictionary<string, object?>
         {
-            ["filter"] = filter == ExpensiveFilter.AllCriteria ? null : filter.ToString(),
+            ["filter"] = filter == ExpensiveFilter.All ? null : filter.ToString(),
         }));
     }
 

@@ -80,9 +80,9 @@ public sealed partial class UsageLabels(IStringLocalizer<SharedResource> localiz
     {
         if (string.IsNullOrWhiteSpace(child.Key))
         {
-            // Only the Branch dimension gets its own empty-key word here; Row has no such case, so
+            // Only the Project dimension (whose children are branches) gets its own empty-key word here; Row has no such case, so
             // the same blank key reads differently at the first level.
-            return dimension == BreakdownDimension.Branch ? localizer["NoBranch"].Value : NotInformed;
+            return dimension == BreakdownDimension.Project ? localizer["NoBranch"].Value : NotInformed;
         }
 
         if (dimension == BreakdownDimension.Agent && child.Key == MainAgentKey)
