@@ -6,7 +6,7 @@ using TokensUsage.Probe.Hosting;
 using TokensUsage.Probe.Storage;
 using TokensUsage.Probe.Storage.Protection;
 
-return ProbeHost.Run(args);
+return Run(args);
 
 static int Run(string[] args)
 {

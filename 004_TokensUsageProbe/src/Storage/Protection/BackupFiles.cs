@@ -10,20 +10,20 @@ public static class BackupFiles
 {
     public const string DirectoryName = "backups";
 
-    /// <summary>Prefix of the periodic copies; pre-migration copies carry the versions instead.</summary>
-    public const string PeriodicPrefix = "tokens-usage-";
+    /// <summary>Prefix of the periodic copies, the ones that are rotated.</summary>
+    public const string PeriodicPrefix = "periodic-";
 
     public const string Extension = ".db";
 
     public static string DirectoryFor(string databasePath) =>
         Path.Combine(Path.GetDirectoryName(Path.GetFullPath(databasePath))!, DirectoryName);
 
-    /// <summary>For example "tokens-usage-v2-to-v4-20250102-030405.db".</summary>
+    /// <summary>For example "pre-migration-v2-to-v4-20250102-030405.db".</summary>
     public static string PreMigrationName(int fromVersion, int toVersion, DateTimeOffset localNow) =>
         string.Create(CultureInfo.InvariantCulture,
-            $"{PeriodicPrefix}v{fromVersion}-to-v{toVersion}-{localNow:yyyyMMdd-HHmmss}{Extension}");
+            $"pre-migration-v{fromVersion}-to-v{toVersion}-{localNow:yyyyMMdd-HHmmss}{Extension}");
 
-    /// <summary>For example "tokens-usage-20250102-030405.db".</summary>
+    /// <summary>For example "periodic-20250102-030405.db".</summary>
     public static string PeriodicName(DateTimeOffset localNow) =>
         string.Create(CultureInfo.InvariantCulture, $"{PeriodicPrefix}{localNow:yyyyMMdd-HHmmss}{Extension}");
 
