@@ -1,0 +1,43 @@
+using System.Text.Json;
+
+namespace TokensUsage.Probe.Tests.Infrastructure;
+
+/// <summary>
+/// One Probe process shared by the tests of the "probe" collection, started over a home holding a
+/// Claude Code, a Codex and a Pi session written by hand, and waited for until all three are collected.
+/// </summary>
+public sealed class ProbeFixture : IAsyncLifetime
+{
+    public const string ClaudeSession = "11111111-1111-4111-8111-111111111111";
+    public const string CodexSession = "22222222-2222-4222-8222-222222222222";
+    public const string PiSession = "33333333-3333-4333-8333-333333333333";
+
+    public ProbeProcess Probe { get; private set; } = null!;
+
+    public HttpClient Client => Probe.Client;
+
+    public async Task InitializeAsync()
+    {
+        string home = ProbeProcess.NewDirectory("home");
+        TestLogs.WriteClaude(home, "-work-demo", ClaudeSession,
+            TestLogs.ClaudeLine(ClaudeSession, "req_1", 1200, 300),
+            TestLogs.ClaudeLine(ClaudeSession, "req_2", 5000, 900));
+        TestLogs.WriteCodex(home, "2025/01/01/rollout-a.jsonl", TestLogs.CodexSession(CodexSession, turns: [(2000, 400)]));
+        TestLogs.WritePi(home, "--work-pi--", "session-a", TestLogs.PiSession(PiSession, responses: [("resp_1", 700, 120)]));
+        Probe = await ProbeProcess.StartAsync(ProbeProcess.NewDirectory("data"), home);
+        await ProbeProcess.Until(async () => (await ExportAsync()).Select(row => row.GetProperty("tool").GetString()).Distinct().Count() >= 3,
+            "the three tools' requests to be collected");
+    }
+
+    /// <summary>The requests of the default period, as <c>api/export?format=json</c> lists them.</summary>
+    public async Task<List<JsonElement>> ExportAsync(string query = "")
+    {
+        using JsonDocument document = JsonDocument.Parse(await Client.GetStringAsync("api/export?format=json" + query));
+        return document.RootElement.EnumerateArray().Select(row => row.Clone()).ToList();
+    }
+
+    public async Task DisposeAsync() => await Probe.DisposeAsync();
+}
+
+[CollectionDefinition("probe")]
+public sealed class ProbeCollection : ICollectionFixture<ProbeFixture>;
