@@ -22,7 +22,7 @@ public sealed class ClaudeCodeAdapter : IUsageSourceAdapter
         ClaudeRoot resolved = ClaudeRoot.Resolve(environment);
         return new DetectedRoot(
             RootPathGuard.Normalize(resolved.RootPath),
-            resolved.UsesClaudeConfigDir ? DataSourceOrigin.EnvironmentVariable : DataSourceOrigin.AutoDetected);
+            resolved.UsesClaudeConfigDir ? DataSourceOrigin.Environment : DataSourceOrigin.Detected);
     }
 
     public IReadOnlyList<DetectedRoot> DetectRoots(IClaudeEnvironment environment)
@@ -38,7 +38,7 @@ public sealed class ClaudeCodeAdapter : IUsageSourceAdapter
             if (normalized is not null && IsUsableRoot(normalized))
             {
                 // A raiz da variável de ambiente vem primeiro.
-                roots.Add(new DetectedRoot(normalized, DataSourceOrigin.EnvironmentVariable));
+                roots.Add(new DetectedRoot(normalized, DataSourceOrigin.Environment));
             }
         }
 
@@ -84,7 +84,7 @@ public sealed class ClaudeCodeAdapter : IUsageSourceAdapter
             // origin wins.
             if (root is not null && IsUsableRoot(root) && !roots.Any(f => DataSourcePaths.AreSame(f.RootPath, root)))
             {
-                roots.Add(new DetectedRoot(root, DataSourceOrigin.AutoDetected));
+                roots.Add(new DetectedRoot(root, DataSourceOrigin.Detected));
             }
         }
 

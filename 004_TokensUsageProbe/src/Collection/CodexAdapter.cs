@@ -19,7 +19,7 @@ public sealed class CodexAdapter : IUsageSourceAdapter
     private const string ArchivedDirectoryName = "archived_sessions";
 
     /// <inheritdoc />
-    public DataSourceTool Tool => DataSourceTool.CodexCli;
+    public DataSourceTool Tool => DataSourceTool.Codex;
 
     /// <inheritdoc />
     public string EventSource => "codex-local";
@@ -64,7 +64,7 @@ public sealed class CodexAdapter : IUsageSourceAdapter
             var normalized = TryNormalizeHome(overrideValue, home);
             if (normalized is not null && IsUsableRoot(normalized, home))
             {
-                roots.Add(new DetectedRoot(normalized, DataSourceOrigin.EnvironmentOverride));
+                roots.Add(new DetectedRoot(normalized, DataSourceOrigin.Environment));
             }
         }
 
@@ -237,7 +237,7 @@ public sealed class CodexAdapter : IUsageSourceAdapter
     private bool IsUsableRoot(string root, string home)
     {
         // A root is usable only if it passes the path guard and carries session history.
-        return RootPathGuard.Check(root, home).Problem == RootProblem.None && HasHistoryDirectory(root);
+        return RootPathGuard.Check(root, home).Problem == RootPathProblem.None && HasHistoryDirectory(root);
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ public static class CostMapper
 
         string status = result.Status switch
         {
-            CostStatus.Exact => StatusExact,
+            CostStatus.Priced => StatusExact,
             CostStatus.Estimated => StatusEstimated,
             _ => StatusUnpriced
         };

@@ -307,7 +307,7 @@ internal sealed class HistoryFileProcessor
                             : parse(scanned.Text);
                     switch (parsed.Outcome)
                     {
-                        case ParseOutcome.Event:
+                        case ParseOutcome.Usage:
                             var key = (parsed.Event!.Source, parsed.Event.EventKey);
                             // The order list records first-seen position only. The deduplicator
                             // may replace the stored event for the same key, but the output order
