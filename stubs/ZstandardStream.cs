@@ -54,7 +54,7 @@ public sealed class ZstandardStream : Stream
         catch (ZstdException ex) { throw Translate(ex); }
     }
 
-    private static IOException Translate(ZstdException ex) => ex.Code == ZSTD_ErrorCode.ZSTD_error_frameParameter_windowTooLarge
+    private static Exception Translate(ZstdException ex) => ex.Code == ZSTD_ErrorCode.ZSTD_error_frameParameter_windowTooLarge
         ? new IOException("The frame's window exceeds maxWindowLog2.", ex)
         : new InvalidDataException(ex.Message, ex);
 

@@ -335,12 +335,12 @@ public sealed class DataSourceService : IHistoryRetentionSource
             return null;
         }
 
-        // A source without a folder is listed with an empty root and Exists false, never probing
+        // A source without a folder is listed with an empty root and RootExists false, never probing
         // the current directory.
         var root = source.RootPath ?? "";
         return new DataSourceItem(
             source.Id, tool, source.Label, root, origin, source.Enabled,
-            Exists: root.Length > 0 && Directory.Exists(root),
+            RootExists: root.Length > 0 && Directory.Exists(root),
             stats?.Requests ?? 0, stats?.LastEventAt, accountId);
     }
 
