@@ -15,7 +15,7 @@ internal sealed class BreakdownService(UsageQueries queries)
     {
         // Totals come from a separate query; each row's share is measured against this cost, not
         // against the sum of the rows.
-        var totals = await queries.GetTotalsAsync(range, source: source, ct: ct);
+        var totals = await queries.GetTotalsAsync(range, null, source, ct);
         var rows = await BuildRowsAsync(range, dimension, totals.CostUsd, source, ct);
 
         return new BreakdownResponse(dimension, range.From, range.To, totals, rows);

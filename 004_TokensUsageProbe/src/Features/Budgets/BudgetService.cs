@@ -50,7 +50,7 @@ internal sealed class BudgetService(
     /// Estourados primeiro e, entre iguais, por Id crescente.
     /// </summary>
     private static List<BudgetItem> Order(IEnumerable<BudgetItem> items) =>
-        items.OrderByDescending(i => i.Level == BudgetLevel.OverBudget).ThenBy(i => i.Id).ToList();
+        items.OrderByDescending(i => i.Level == BudgetLevel.Exceeded).ThenBy(i => i.Id).ToList();
 
     /// <summary>
     /// A daily budget covers only today; a monthly one runs from the first to the last day of
@@ -71,7 +71,7 @@ internal sealed class BudgetService(
         // se o escopo é o período inteiro e não filtra nenhum projeto.
         var daily = projectPath is null && knownDaily is { Count: > 0 } && knownDaily.Count == range.Days.Count
             ? knownDaily
-            : await queries.GetDailyAsync(range, projectPath, ct: ct);
+            : await queries.GetDailyAsync(range, projectPath, SourceFilter.None, ct);
         // Spent is the sum of every day in the period, so it can exceed the limit and percent can
         // pass 1.
         var spent = daily.Aggregate(UsageTotals.Empty, (a, p) => a.Plus(p.Totals)).CostUsd;
@@ -94,7 +94,7 @@ internal sealed class BudgetService(
         // Ratio, not a percentage: 30 spent against 40 is 0.75.
         var percent = spent / limit;
         // Integer form of 80%: 32 spent against 40 gives 160 >= 160, so Warning.
-        var level = spent >= limit ? BudgetLevel.OverBudget
+        var level = spent >= limit ? BudgetLevel.Exceeded
             : spent * 5 >= limit * 4 ? BudgetLevel.Warning
             : BudgetLevel.Ok;
 

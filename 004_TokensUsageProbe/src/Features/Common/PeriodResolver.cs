@@ -107,8 +107,8 @@ internal sealed class PeriodResolver
             (DateOnly From, DateOnly To) bounds = preset switch
             {
                 PeriodPreset.Today => (today, today),
-                PeriodPreset.Last7 => (today.AddDays(-6), today),
-                PeriodPreset.Last30 => (today.AddDays(-29), today),
+                PeriodPreset.Last7Days => (today.AddDays(-6), today),
+                PeriodPreset.Last30Days => (today.AddDays(-29), today),
                 _ => (MonthStart(today), today),
             };
             range = Range(bounds.From, bounds.To);

@@ -43,7 +43,7 @@ internal sealed class RequestMapper
 
         // Any status that is neither "exact" nor "unpriced", including null, counts as estimated.
         return string.Equals(costStatus, "exact", StringComparison.OrdinalIgnoreCase)
-            ? CostStatus.Exact
+            ? CostStatus.Priced
             : CostStatus.Estimated;
     }
 
@@ -76,19 +76,19 @@ internal sealed class RequestMapper
         var status = StatusOf(row);
         var flags = new List<RequestFlag>();
         if (c.OneHour)
-            flags.Add(RequestFlag.OneHour);
+            flags.Add(RequestFlag.CacheWrite1h);
         if (c.Fast)
-            flags.Add(RequestFlag.Fast);
+            flags.Add(RequestFlag.FastMode);
         if (c.HaikuOver100k)
-            flags.Add(RequestFlag.HaikuOver100K);
+            flags.Add(RequestFlag.HaikuOver100k);
         if (status == CostStatus.Estimated)
             flags.Add(RequestFlag.Estimated);
         // Reference-cost and no-price are exclusive: an unpriced reference row shows only the
         // no-price flag.
         if (status != CostStatus.Unpriced && IsReference(row))
-            flags.Add(RequestFlag.ReferenceCost);
+            flags.Add(RequestFlag.Reference);
         if (status == CostStatus.Unpriced)
-            flags.Add(RequestFlag.NoPrice);
+            flags.Add(RequestFlag.Unpriced);
 
         return new RequestItem(
             row.Source,
@@ -179,7 +179,7 @@ internal sealed class RequestMapper
             components, multiplier);
         Add("cache-write-1h", row.CacheWrite1hTokens, rates?.CacheWrite1h, cost.Components.CacheWrite1h,
             components, multiplier);
-        // Unspecified cache writes are shown at the five-minute write rate, matching the Tiered
+        // Unspecified cache writes are shown at the five-minute write rate, matching the HaikuOver100k
         // baseline below.
         Add("cache-write-unspecified", row.CacheWriteUnspecifiedTokens, rates?.CacheWrite5m,
             cost.Components.CacheWriteUnspecified, components, multiplier);
@@ -193,10 +193,10 @@ internal sealed class RequestMapper
                 cost.Components.WebSearch));
         }
 
-        // Any core status other than Exact or Estimated maps to Unpriced.
+        // Any core status other than Priced or Estimated maps to Unpriced.
         var status = cost.Status switch
         {
-            Core.Pricing.CostStatus.Exact => CostStatus.Exact,
+            Core.Pricing.CostStatus.Priced => CostStatus.Priced,
             Core.Pricing.CostStatus.Estimated => CostStatus.Estimated,
             _ => CostStatus.Unpriced,
         };
@@ -229,7 +229,7 @@ internal sealed class RequestMapper
         var e = c.Row.ToUsageEvent();
         switch (condition)
         {
-            case ExpensiveFilter.OneHourCache:
+            case ExpensiveFilter.CacheWrite1h:
                 return Total(Recalculate(c, e with
                 {
                     Tokens = e.Tokens with
@@ -242,7 +242,7 @@ internal sealed class RequestMapper
             case ExpensiveFilter.FastMode:
                 return Total(Recalculate(c, e with { Speed = "standard" }));
 
-            case ExpensiveFilter.Tiered:
+            case ExpensiveFilter.HaikuOver100k:
                 // A model missing from the table, or one with no tiers, has no tiered baseline.
                 var model = _calculator.Table.Find(e.Provider, e.Model, e.Timestamp, out _);
                 if (model is null || model.Tiers.Count == 0)

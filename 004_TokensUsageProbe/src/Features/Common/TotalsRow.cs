@@ -138,7 +138,7 @@ internal sealed class EventRow
         0,
         Timestamp,
         SessionId,
-        ModelName: null,
+        RequestId: null,
         Model,
         new TokenCounts(
             InputTokens,

@@ -160,7 +160,7 @@ internal sealed class UsageQueries
         var parameters = new
         {
             Project = project,
-            SourceId = source.DataSourceId,
+            DataSourceId = source.DataSourceId,
             AccountId = source.AccountId,
             Tool = source.Tool,
             Provider = source.Provider
@@ -325,7 +325,7 @@ internal sealed class UsageQueries
         End = range?.EndMs,
         Project = project,
         SessionId = sessionId,
-        SourceId = source.DataSourceId,
+        DataSourceId = source.DataSourceId,
         AccountId = source.AccountId,
         Tool = source.Tool,
         Provider = source.Provider
@@ -357,7 +357,7 @@ internal sealed class UsageQueries
             new
             {
                 SessionId = sessionId,
-                SourceId = source.DataSourceId,
+                DataSourceId = source.DataSourceId,
                 AccountId = source.AccountId,
                 Tool = source.Tool,
                 Provider = source.Provider
@@ -388,7 +388,7 @@ internal sealed class UsageQueries
                 Start = range.StartMs,
                 End = range.EndMs,
                 Limit = limit,
-                SourceId = source.DataSourceId,
+                DataSourceId = source.DataSourceId,
                 AccountId = source.AccountId,
                 Tool = source.Tool,
                 Provider = source.Provider
@@ -464,7 +464,7 @@ internal sealed class UsageQueries
         Start = range.StartMs,
         End = range.EndMs,
         Project = project,
-        SourceId = source.DataSourceId,
+        DataSourceId = source.DataSourceId,
         AccountId = source.AccountId,
         Tool = source.Tool,
         Provider = source.Provider

@@ -38,7 +38,7 @@ internal static class LimitsMath
         if (window.NextReset is not { } reset)
         {
             // Without a known reset time, the meter has averages but no projection.
-            return new WeekMeter(totals, costPerDay, Round(tokensPerDay), Projected: null, ProjectedTotalTokens: null);
+            return new WeekMeter(totals, costPerDay, Round(tokensPerDay), ProjectedCostUsd: null, ProjectedTokens: null);
         }
 
         // Once the reset time has passed, the remaining time clamps to zero, so the projection

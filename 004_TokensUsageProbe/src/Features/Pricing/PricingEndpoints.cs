@@ -48,21 +48,21 @@ internal static class PricingEndpoints
         var nextCheck = active.Count == 0 ? anthropic.CheckedOn : active.Max(m => m.ValidFrom);
 
         return TypedResults.Ok(new PricingResponse(
-            Currency: anthropic.Version,
+            Version: anthropic.Version,
             CheckedOn: anthropic.CheckedOn,
-            Source: anthropic.Source,
-            NextCheckOn: nextCheck,
+            SourceUrl: anthropic.Source,
+            ValidFrom: nextCheck,
             Models: anthropicProvider.Models,
             InferenceGeoUsMultiplier: anthropic.Modifiers.InferenceGeoUs,
-            WebSearchUsdPer1000: anthropic.Modifiers.WebSearchUsdPer1000 ?? 0,
+            WebSearchPer1000Usd: anthropic.Modifiers.WebSearchUsdPer1000 ?? 0,
             UnpricedModels: await queries.GetUnpricedModelsAsync(selection.Filter, ct),
             Providers: providers,
             Reference: new PricingReferenceInfo(
-                Source: "LiteLLM",
+                Name: "LiteLLM",
                 Version: reference.Version,
                 Sha: reference.Sha,
-                CommitDate: reference.CommitDate,
-                RetrievedAt: reference.Source,
+                SnapshotDate: reference.CommitDate,
+                SourceUrl: reference.Source,
                 License: reference.License,
                 ModelCount: reference.ModelCount)));
     }
@@ -94,11 +94,11 @@ internal static class PricingEndpoints
 
         return new PricingProvider(
             Provider: pricing.Provider,
-            Currency: pricing.Version,
+            Version: pricing.Version,
             CheckedOn: pricing.CheckedOn,
-            Source: pricing.Source,
+            SourceUrl: pricing.Source,
             Models: models,
-            UpcomingModels: upcoming,
+            Scheduled: upcoming,
             Peak: ToPeak(pricing.Peak));
     }
 
@@ -138,14 +138,14 @@ internal static class PricingEndpoints
         => new(
             Model: price.Id,
             Variant: variant,
-            Input: r.Input,
-            Output: r.Output,
-            CacheRead: r.CacheRead,
-            CacheWrite5m: r.CacheWrite5m,
-            CacheWrite1h: r.CacheWrite1h,
+            InputPerMTok: r.Input,
+            OutputPerMTok: r.Output,
+            CacheReadPerMTok: r.CacheRead,
+            CacheWrite5mPerMTok: r.CacheWrite5m,
+            CacheWrite1hPerMTok: r.CacheWrite1h,
             Aliases: price.Aliases.Count == 0 ? null : price.Aliases,
             Note: price.Note,
-            HasCacheWrite: price.HasCacheWrite,
+            CacheWritePriced: price.HasCacheWrite,
             ValidFrom: withValidFrom ? price.ValidFrom : null,
             NeedsVerification: price.NeedsVerification);
 
@@ -158,7 +158,7 @@ internal static class PricingEndpoints
 
         return new PricingPeak(
             Days: peak.Days.OrderBy(d => ((int)d + 6) % 7).Select(d => DayNames[((int)d + 6) % 7]).ToList(),
-            Windows: peak.Windows.Select(w => new PricingPeakWindow(
+            WindowsUtc: peak.Windows.Select(w => new PricingPeakWindow(
                 w.From.ToString("HH:mm", CultureInfo.InvariantCulture),
                 w.To.ToString("HH:mm", CultureInfo.InvariantCulture))).ToList());
     }

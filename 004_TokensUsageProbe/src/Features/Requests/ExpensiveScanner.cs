@@ -24,8 +24,8 @@ internal sealed class ExpensiveScanner(UsageQueries queries, RequestMapper mappe
     {
         // A row can carry several flags at once, so it is counted in each matching summary. The
         // three totals can therefore overlap.
-        var oneHour = new Accumulator(ExpensiveFilter.OneHour);
-        var fast = new Accumulator(ExpensiveFilter.Fast);
+        var oneHour = new Accumulator(ExpensiveFilter.CacheWrite1h);
+        var fast = new Accumulator(ExpensiveFilter.FastMode);
         var haiku = new Accumulator(ExpensiveFilter.HaikuOver100k);
         var top = new List<Classified>();
 

@@ -143,7 +143,7 @@ internal sealed class StatuslineService(DataSourceRepository sources,
             // before it becomes the project root, so the prefix must be the escaped history
             // path's, not the raw one's.
             var history = DataSourcePaths.ComparisonKey(RootPathGuard.Normalize(
-                new ClaudeRoot(source.RootPath).ProjectsPath));
+                new ClaudeRoot(source.RootPath, false).ProjectsPath));
             // The trailing separator stops "/a/projects" from matching "/a/projects2/..."; it also
             // means a path equal to the history folder itself never matches.
             var prefix = history + Path.DirectorySeparatorChar;

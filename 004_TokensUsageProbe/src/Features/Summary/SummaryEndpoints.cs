@@ -57,13 +57,13 @@ internal static class SummaryEndpoints
         // Independent query paths fan out concurrently; the budget read additionally needs the
         // monthly series for the global dashboard, so it waits for seriesTask inside its continuation.
         var seriesTask = Task.Run(
-            () => queries.GetDailyAsync(seriesRange, classifier: null, sourceId, ct), ct);
+            () => queries.GetDailyAsync(seriesRange, project: null, sourceId, ct), ct);
         var modelsTask = Task.Run(() => breakdown.LoadGroupsAsync(
             month, BreakdownDimension.Model, sourceId, ct), ct);
         var projectsTask = Task.Run(() => breakdown.LoadGroupsAsync(
             month, BreakdownDimension.Project, sourceId, ct), ct);
         var attentionTask = Task.Run(() => scanner.ScanAsync(
-            month, static c => c.AnyExpensive, take: 5, includeClassified: false, sourceId, ct), ct);
+            month, static c => c.AnyExpensive, limit: 5, includeAllRows: false, sourceId, ct), ct);
         var hasDataTask = Task.Run(() => queries.HasDataAsync(sourceId, ct), ct);
         // Only the global dashboard passes the series to the budget read. A filtered request
         // passes null and does not wait on seriesTask.
@@ -87,16 +87,16 @@ internal static class SummaryEndpoints
 
         var response = new SummaryResponse(
             Today: today,
-            Today30dTotals: TotalsMath.SumDays(series, today, today),
+            TodayTotals: TotalsMath.SumDays(series, today, today),
             YesterdayTotals: TotalsMath.SumDays(series, today.AddDays(-1), today.AddDays(-1)),
-            Last7dTotals: TotalsMath.SumDays(series, today.AddDays(-6), today),
-            PreviousWeekTotals: TotalsMath.SumDays(series, today.AddDays(-13), today.AddDays(-7)),
-            MonthTotals: monthTotals,
-            Series: [.. series.Where(p => p.Date >= today.AddDays(-29) && p.Date <= today)],
-            TopModels: models,
-            TopProjects: [.. projects.Take(5)],
-            BiggestRequests: requests,
-            Budget: await budgetTask,
+            Last7Days: TotalsMath.SumDays(series, today.AddDays(-6), today),
+            Previous7Days: TotalsMath.SumDays(series, today.AddDays(-13), today.AddDays(-7)),
+            MonthToDate: monthTotals,
+            Last30Days: [.. series.Where(p => p.Date >= today.AddDays(-29) && p.Date <= today)],
+            ModelsThisMonth: models,
+            TopProjectsThisMonth: [.. projects.Take(5)],
+            Attention: requests,
+            MonthlyGlobalBudget: await budgetTask,
             HasData: await hasDataTask);
 
         return TypedResults.Ok<SummaryResponse>(response);
@@ -127,7 +127,7 @@ internal static class SummaryEndpoints
         }
 
         var (from, to) = (range.From, range.To);
-        var points = await queries.GetDailyAsync(range, classifier: null, resolution.Filter, ct);
+        var points = await queries.GetDailyAsync(range, project: null, resolution.Filter, ct);
         var response = new TimeSeriesResponse(from, to, points);
 
         return TypedResults.Ok<TimeSeriesResponse>(response);
@@ -152,7 +152,7 @@ internal static class SummaryEndpoints
         // When no readable name comes from the directory, the raw directory string is shown
         // instead.
         var items = rows.Select(p =>
-            new ProjectItem(p.ProjectDir, Names.ProjectName(p.ProjectDir) ?? p.ProjectDir, p.LastTimestamp)).ToList();
+            new ProjectItem(p.Path, Names.ProjectName(p.Path) ?? p.Path, p.LastSeenUtc)).ToList();
         var response = new ProjectListResponse(items);
 
         return TypedResults.Ok<ProjectListResponse>(response);
