@@ -6,6 +6,7 @@ public enum PeriodPreset
   Last7Days,
   Last30Days,
   MonthToDate,
+  All,
 }
 
 public enum BreakdownDimension
@@ -15,6 +16,9 @@ public enum BreakdownDimension
   Model,
   Effort,
   Speed,
+  Tool,
+  Day,
+  ToolProject,
 }
 
 public enum RequestFlag

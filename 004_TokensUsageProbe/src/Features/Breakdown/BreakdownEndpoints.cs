@@ -26,7 +26,7 @@ internal static class BreakdownEndpoints
         // Dimension is validated first so a bad value is rejected before period or source
         // resolution runs.
         if (!PeriodResolver.ParseEnum<BreakdownDimension>(dimension, out var parsedDimension))
-            return ApiProblems.BadRequest("Dimensão inválida", "'dimension' deve ser Project, Agent, Model, Effort ou Speed.");
+            return ApiProblems.BadRequest("Dimensão inválida", $"'dimension' deve ser um de: {string.Join(", ", Enum.GetNames<BreakdownDimension>())}.");
         // Each resolver returns its own ready-made error result, which is passed straight back to
         // the caller.
         if (!periods.TryResolve(query, out var range, out var periodError))

@@ -10,6 +10,10 @@ internal sealed class BreakdownService(UsageQueries queries)
 {
     private const string MainAgentKey = "main";
 
+    /// <summary>The tool of the data source each event was collected from.</summary>
+    private const string ToolExpression =
+        "COALESCE((SELECT ds.tool FROM data_sources ds WHERE ds.id = usage_events.data_source_id), '')";
+
     public async Task<BreakdownResponse> BuildAsync(
         PeriodRange range, BreakdownDimension dimension, SourceFilter source, CancellationToken ct)
     {
@@ -44,10 +48,15 @@ internal sealed class BreakdownService(UsageQueries queries)
                 "CASE WHEN is_sidechain = 0 THEN NULL ELSE COALESCE(agent_id, '') END", source, ct),
         BreakdownDimension.Model => queries.GetGroupsAsync(range, "COALESCE(model, '')", null, source, ct),
         BreakdownDimension.Effort => queries.GetGroupsAsync(range, "COALESCE(effort, '')", null, source, ct),
+        BreakdownDimension.Tool => queries.GetGroupsAsync(range, ToolExpression, null, source, ct),
+        BreakdownDimension.Day => queries.GetGroupsAsync(range,
+            "date(timestamp_utc / 1000, 'unixepoch', 'localtime')", null, source, ct),
+        BreakdownDimension.ToolProject =>
+            queries.GetGroupsAsync(range, ToolExpression, "COALESCE(project_path, '')", source, ct),
         _ => queries.GetGroupsAsync(range, "COALESCE(speed, '')", null, source, ct),
     };
 
-    /// <summary>Projetos (→ ramos) e agentes viram hierarquias; as demais dimensões são planas.</summary>
+    /// <summary>Projetos (→ ramos), agentes e ferramentas (→ projetos) viram hierarquias; as demais dimensões são planas.</summary>
     public IReadOnlyList<BreakdownRow> BuildRows(
         BreakdownDimension dimension, IReadOnlyList<GroupRow> groups, decimal totalCost) => dimension switch
     {
@@ -55,6 +64,7 @@ internal sealed class BreakdownService(UsageQueries queries)
             Nested(groups, totalCost, key => Names.ProjectName(key)),
         BreakdownDimension.Agent =>
             Nested(groups, totalCost, _ => null, dropRedundantChildren: true),
+        BreakdownDimension.ToolProject => Nested(groups, totalCost, _ => null),
         _ => Flat(groups, totalCost),
     };
 

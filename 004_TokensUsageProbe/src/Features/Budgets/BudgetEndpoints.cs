@@ -4,13 +4,13 @@ using TokensUsage.Probe.Storage;
 
 namespace TokensUsage.Probe.Features.Budgets;
 
-/// <summary>GET, upsert (POST/PUT) and DELETE of budgets; limits are stored in nanodollars.</summary>
+/// <summary>GET, upsert (POST) and DELETE of budgets; limits are stored in nanodollars.</summary>
 internal static class BudgetEndpoints
 {
     public static void Map(IEndpointRouteBuilder app)
     {
         app.MapGet("api/budgets", ListAsync);
-        app.MapMethods("api/budgets", [HttpMethods.Post, HttpMethods.Put], UpsertAsync);
+        app.MapPost("api/budgets", UpsertAsync);
         app.MapDelete("api/budgets/{id}", DeleteAsync);
     }
 

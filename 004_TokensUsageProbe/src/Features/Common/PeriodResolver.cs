@@ -109,6 +109,7 @@ internal sealed class PeriodResolver
                 PeriodPreset.Today => (today, today),
                 PeriodPreset.Last7Days => (today.AddDays(-6), today),
                 PeriodPreset.Last30Days => (today.AddDays(-29), today),
+                PeriodPreset.All => (MinSupportedDay, today),
                 _ => (MonthStart(today), today),
             };
             range = Range(bounds.From, bounds.To);
@@ -149,7 +150,7 @@ internal sealed class PeriodResolver
             return false;
         }
         // Inclusive count: 2024-01-01..2024-12-31 is 366 days and passes; one more day is
-        // rejected. Presets skip this limit since they span at most 31 days.
+        // rejected. Presets skip this limit; All spans every supported day up to today.
         if (to.DayNumber - from.DayNumber + 1 > MaxDays)
         {
             error = ApiProblems.BadRequest(
