@@ -142,11 +142,11 @@ public sealed class DataSourceRepository
         // already existed; the follow-up read happens in the same transaction and therefore always
         // finds it.
         var result = inserted is not null
-            ? new DataSourceAddResult(inserted.ToModel(), Added: true)
+            ? new DataSourceAddResult(inserted.ToModel(), Created: true)
             : new DataSourceAddResult((await connection.QuerySingleAsync<Row>(new CommandDefinition(
                     Select + " WHERE tool = @tool AND root_key = @key", new { tool, key },
                     transaction, cancellationToken: cancellationToken))).ToModel(),
-                Added: false);
+                Created: false);
 
         await transaction.CommitAsync(cancellationToken);
         return result;
