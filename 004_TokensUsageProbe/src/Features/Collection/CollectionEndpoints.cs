@@ -6,6 +6,7 @@ using TokensUsage.Probe.Collection;
 using TokensUsage.Probe.Features.Common;
 using TokensUsage.Probe.Features.Statusline;
 using TokensUsage.Probe.Storage;
+using TokensUsage.Probe.Storage.Protection;
 
 namespace TokensUsage.Probe.Features.Collection;
 
@@ -30,6 +31,7 @@ internal static class CollectionEndpoints
         DataSourceService sources,
         ClaudeHistoryCollector collector,
         StatuslineSetup statusline,
+        DatabaseProtection protection,
         CancellationToken ct)
     {
         // The address the server bound, else the one this request reached (a test host binds none).
@@ -57,8 +59,8 @@ internal static class CollectionEndpoints
             sessions,
             requests,
             statuses,
-            new BackupStatus(null, null, 0, null),
-            null,
+            protection.Backup,
+            protection.LastDowntime,
             // No OTLP receiver runs in this probe.
             new OtlpStatus(false, "", null, 0, 0, 0m, 0m),
             await statusline.GetStatusAsync(port, ct)));
