@@ -1,9 +1,10 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using Microsoft.AspNetCore.Mvc.Testing;
 using TokensUsage.Contracts;
+using TokensUsage.Probe.Tests.Infrastructure;
 
 namespace TokensUsage.Probe.Tests;
 
@@ -152,18 +153,30 @@ public sealed class ApiTests(ApiTests.Probe probe) : IClassFixture<ApiTests.Prob
     }
 
     [Fact]
-    public async Task Statusline_reading_is_stored_and_shown_in_limits()
+    public async Task Statusline_script_posts_a_reading_that_limits_then_show()
     {
-        var resetsAt = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
-        var payload = $$"""
-            {"transcript_path": {{JsonSerializer.Serialize(probe.TranscriptPath)}},
-             "rate_limits": {"five_hour": {"used_percentage": 42, "resets_at": {{resetsAt}}}}}
-            """;
-        var posted = await Client.PostAsync("api/statusline", new StringContent(payload, Encoding.UTF8, "application/json"));
-        Assert.Equal(HttpStatusCode.NoContent, posted.StatusCode);
+        var setup = (await Get<CollectionStatusResponse>("api/collection/status")).Statusline!;
+        Assert.True(setup.ScriptInstalled);
+        Assert.Null(setup.LastReceivedAt);
+        var payload = JsonSerializer.Serialize(new
+        {
+            transcript_path = probe.TranscriptPath,
+            model = new { display_name = "Opus" },
+            rate_limits = new { five_hour = new { used_percentage = 42, resets_at = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() } },
+        });
+        var start = OperatingSystem.IsWindows()
+            ? new ProcessStartInfo("cmd.exe", ["/c", setup.Command])
+            : new ProcessStartInfo("sh", ["-c", setup.Command]);
+        start.RedirectStandardInput = start.RedirectStandardOutput = true;
+        using var script = Process.Start(start)!;
+        await script.StandardInput.WriteAsync(payload);
+        script.StandardInput.Close();
+        Assert.Equal("TokensUsage | Opus", (await script.StandardOutput.ReadToEndAsync()).Trim());
+        await script.WaitForExitAsync();
 
         var limits = await Get<LimitsResponse>("api/limits");
         Assert.Contains(limits.Accounts, a => a.Official?.FiveHour.UsedPercentage == 42);
+        Assert.NotNull((await Get<CollectionStatusResponse>("api/collection/status")).Statusline!.LastReceivedAt);
     }
 
     private async Task<T> Get<T>(string route)
@@ -173,58 +186,48 @@ public sealed class ApiTests(ApiTests.Probe probe) : IClassFixture<ApiTests.Prob
         return (await response.Content.ReadFromJsonAsync<T>(Json))!;
     }
 
-    /// <summary>The Probe over a temporary data directory and a temporary home of Claude Code logs.</summary>
+    /// <summary>The Probe process over a temporary data directory and a temporary home of Claude Code logs.</summary>
     public sealed class Probe : IAsyncLifetime
     {
-        private readonly string _root = Directory.CreateTempSubdirectory("tokensusage-api-").FullName;
-        private WebApplicationFactory<TokensUsage.Probe.Collection.ClaudeHistoryCollector>? _factory;
+        private ProbeProcess _process = null!;
 
-        public HttpClient Client { get; private set; } = null!;
+        public HttpClient Client => _process.Client;
         public long SourceId { get; private set; }
-        public string TranscriptPath => Path.Combine(_root, "home", ".claude", "projects", "-work-app", "s1.jsonl");
+        public string TranscriptPath { get; private set; } = "";
 
         public async Task InitializeAsync()
         {
-            var home = Path.Combine(_root, "home");
-            Directory.CreateDirectory(Path.GetDirectoryName(TranscriptPath)!);
+            var home = ProbeProcess.NewDirectory("home");
             File.WriteAllText(Path.Combine(home, ".claude.json"),
                 """{"oauthAccount":{"accountUuid":"6f1c1b54-5a0e-4a43-9d3e-2b8f3c1a7d10","organizationUuid":"0b7e5a9d-1c2f-4e3a-8b6d-5f4e3d2c1b0a","billingType":"stripe_subscription"}}""");
-            var now = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("O");
-            File.WriteAllLines(TranscriptPath,
-            [
-                Line(now, "s1", "r1", "claude-opus-4-6", "/work/app", """"speed":"fast","cache_creation":{"ephemeral_5m_input_tokens":0,"ephemeral_1h_input_tokens":2000},"cache_creation_input_tokens":2000"""),
-                Line(now, "s1", "r2", "claude-sonnet-4-5", "/work/app", "", sidechain: true),
-            ]);
-            File.WriteAllLines(Path.Combine(Path.GetDirectoryName(TranscriptPath)!, "s2.jsonl"),
-                [Line(now, "s2", "r3", "claude-haiku-4-5", "/work/other", "", input: 150_000)]);
-
-            Environment.SetEnvironmentVariable("TOKENSUSAGE_HOME_DIR", home);
-            _factory = new WebApplicationFactory<TokensUsage.Probe.Collection.ClaudeHistoryCollector>()
-                .WithWebHostBuilder(b => b.UseSetting("TokensUsage:DataDirectory", Path.Combine(_root, "data")));
-            Client = _factory.CreateClient();
-            for (var i = 0; i < 100; i++)
+            TranscriptPath = TestLogs.WriteClaude(home, "-work-app", "s1",
+                Line("s1", "r1", "claude-opus-4-6", "/work/app", 1000, fast: true),
+                Line("s1", "r2", "claude-sonnet-4-5", "/work/app", 1000, sidechain: true));
+            TestLogs.WriteClaude(home, "-work-other", "s2", Line("s2", "r3", "claude-haiku-4-5", "/work/other", 150_000));
+            _process = await ProbeProcess.StartAsync(ProbeProcess.NewDirectory("data"), home);
+            await ProbeProcess.Until(async () =>
             {
-                var sources = await Client.GetFromJsonAsync<DataSourceListResponse>("api/sources", ContractsJsonContext.Default.Options);
-                if (sources!.Items.FirstOrDefault(s => s.Requests == 3) is { } source
-                    && (await Client.GetFromJsonAsync<AccountListResponse>("api/accounts", ContractsJsonContext.Default.Options))!.Items.Count > 0)
+                var sources = await Client.GetFromJsonAsync<DataSourceListResponse>("api/sources", Json);
+                SourceId = sources!.Items.FirstOrDefault(s => s.Requests == 3)?.Id ?? 0;
+                return SourceId > 0 && (await Client.GetFromJsonAsync<AccountListResponse>("api/accounts", Json))!.Items.Count > 0;
+            }, "the test logs and account to be collected");
+        }
+
+        private static string Line(string session, string request, string model, string cwd, long input,
+            bool fast = false, bool sidechain = false) =>
+            JsonSerializer.Serialize(new
+            {
+                type = "assistant", timestamp = TestLogs.Recent(1), sessionId = session, requestId = request, cwd,
+                gitBranch = "main", isSidechain = sidechain, agentId = sidechain ? "agent-1" : null,
+                message = new
                 {
-                    SourceId = source.Id;
-                    return;
-                }
-                await Task.Delay(200);
-            }
-            throw new TimeoutException("The Probe did not collect the test logs.");
-        }
+                    id = "m-" + request, model,
+                    usage = fast
+                        ? (object)new { input_tokens = input, output_tokens = 500, speed = "fast", cache_creation_input_tokens = 2000, cache_creation = new { ephemeral_1h_input_tokens = 2000 } }
+                        : new { input_tokens = input, output_tokens = 500 },
+                },
+            });
 
-        private static string Line(string timestamp, string session, string request, string model, string cwd,
-            string extraUsage, bool sidechain = false, int input = 1000) =>
-            $$"""{"type":"assistant","timestamp":"{{timestamp}}","sessionId":"{{session}}","requestId":"{{request}}","cwd":"{{cwd}}","gitBranch":"main","isSidechain":{{(sidechain ? "true" : "false")}},"agentId":"{{(sidechain ? "agent-1" : "")}}","message":{"id":"m-{{request}}","model":"{{model}}","usage":{"input_tokens":{{input}},"output_tokens":500{{(extraUsage.Length > 0 ? "," + extraUsage : "")}}}}}""";
-
-        public async Task DisposeAsync()
-        {
-            Client.Dispose();
-            if (_factory is not null) await _factory.DisposeAsync();
-            try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
-        }
+        public async Task DisposeAsync() => await _process.DisposeAsync();
     }
 }
