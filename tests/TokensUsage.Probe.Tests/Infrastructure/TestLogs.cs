@@ -74,6 +74,17 @@ public static class TestLogs
     public static string WriteCodex(string home, string relativePath, params string[] lines) =>
         Append(Path.Combine(home, ".codex", "sessions", relativePath), lines);
 
+    /// <summary>Writes <c>.codex/sessions/{relativePath}</c> compressed with zstd (a <c>.jsonl.zst</c> archive).</summary>
+    public static string WriteCodexArchive(string home, string relativePath, params string[] lines)
+    {
+        string path = Path.Combine(home, ".codex", "sessions", relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var file = File.Create(path);
+        using var zstd = new ZstdSharp.CompressionStream(file);
+        zstd.Write(System.Text.Encoding.UTF8.GetBytes(string.Join('\n', lines) + "\n"));
+        return path;
+    }
+
     /// <summary>A Pi session: the header line, then one assistant message per response.</summary>
     public static string[] PiSession(string sessionId, string cwd = "/work/pi", params (string ResponseId, long Input, long Output)[] responses)
     {
