@@ -78,5 +78,7 @@ public sealed class PiAdapter : IUsageSourceAdapter
     /// <summary>Pi keeps its sessions; no cleanup period.</summary>
     public int? ReadCleanupPeriodDays(string rootPath) => null;
 
-    public string DefaultLabel(string rootPath) => UsageSourceAdapters.LabelFromFolder(rootPath, "pi");
+    /// <summary>Named after the folder, or after <c>.pi</c> for the standard <c>~/.pi/agent</c>.</summary>
+    public string DefaultLabel(string rootPath) => UsageSourceAdapters.LabelFromFolder(
+        Path.GetFileName(rootPath) == "agent" ? Path.GetDirectoryName(rootPath) ?? rootPath : rootPath, "pi");
 }
