@@ -105,7 +105,7 @@ public sealed class ApiTests(ApiTests.Probe probe) : IClassFixture<ApiTests.Prob
         var response = await Client.GetAsync($"api/export?format={format}&period=Last7Days");
         Assert.Equal(mediaType, response.Content.Headers.ContentType?.MediaType);
         var body = await response.Content.ReadAsStringAsync();
-        Assert.Equal(3, body.Split("claude-local").Length - 1);
+        Assert.Equal(3, body.Split("/work/").Length - 1);
     }
 
     [Fact]
@@ -123,7 +123,7 @@ public sealed class ApiTests(ApiTests.Probe probe) : IClassFixture<ApiTests.Prob
         var saved = await Client.PostAsJsonAsync("api/budgets",
             new BudgetUpsertRequest(BudgetScope.Project, "/work/app/", BudgetPeriod.Monthly, 0.01m), Json);
         var item = (await saved.Content.ReadFromJsonAsync<BudgetItem>(Json))!;
-        Assert.Equal("/work/app/", item.ProjectPath);
+        Assert.Equal("/work/app", item.ProjectPath);
         Assert.Equal(BudgetLevel.Exceeded, item.Level);
         Assert.Contains((await Get<BudgetListResponse>("api/budgets")).Items, b => b.Id == item.Id);
         Assert.Equal(HttpStatusCode.NoContent, (await Client.DeleteAsync($"api/budgets/{item.Id}")).StatusCode);
@@ -146,10 +146,16 @@ public sealed class ApiTests(ApiTests.Probe probe) : IClassFixture<ApiTests.Prob
         var one = await Client.PostAsJsonAsync("api/collection/scan", new CollectionScanRequest(probe.SourceId, null), Json);
         Assert.Equal(HttpStatusCode.Accepted, one.StatusCode);
 
-        var unknown = new IgnoredErrorRequest(probe.SourceId, "projects/none.jsonl", "invalid_json", null);
-        Assert.Equal(HttpStatusCode.NotFound, (await Client.PostAsJsonAsync("api/collection/ignored-errors", unknown, Json)).StatusCode);
-        var unignore = new HttpRequestMessage(HttpMethod.Delete, "api/collection/ignored-errors") { Content = JsonContent.Create(unknown, options: Json) };
-        Assert.Equal(HttpStatusCode.NotFound, (await Client.SendAsync(unignore)).StatusCode);
+        var error = status.Sources.SelectMany(s => s.Errors).Single();
+        var request = new IgnoredErrorRequest(probe.SourceId, error.Path, error.Code, error.Line);
+        Assert.Equal(HttpStatusCode.NoContent, (await Client.PostAsJsonAsync("api/collection/ignored-errors", request, Json)).StatusCode);
+        Assert.True((await Get<CollectionStatusResponse>("api/collection/status")).Sources.SelectMany(s => s.Errors).Single().Ignored);
+        Assert.Equal(HttpStatusCode.NoContent, (await Client.SendAsync(Unignore(request))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await Client.SendAsync(Unignore(request))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await Client.PostAsJsonAsync("api/collection/ignored-errors", request with { Code = "other" }, Json)).StatusCode);
+
+        static HttpRequestMessage Unignore(IgnoredErrorRequest request) =>
+            new(HttpMethod.Delete, "api/collection/ignored-errors") { Content = JsonContent.Create(request, options: Json) };
     }
 
     [Fact]
@@ -186,7 +192,8 @@ public sealed class ApiTests(ApiTests.Probe probe) : IClassFixture<ApiTests.Prob
         return (await response.Content.ReadFromJsonAsync<T>(Json))!;
     }
 
-    /// <summary>The Probe process over a temporary data directory and a temporary home of Claude Code logs.</summary>
+    /// <summary>The Probe process over a temporary data directory and a temporary home of Claude Code logs
+    /// (and one malformed file).</summary>
     public sealed class Probe : IAsyncLifetime
     {
         private ProbeProcess _process = null!;
@@ -204,12 +211,14 @@ public sealed class ApiTests(ApiTests.Probe probe) : IClassFixture<ApiTests.Prob
                 Line("s1", "r1", "claude-opus-4-6", "/work/app", 1000, fast: true),
                 Line("s1", "r2", "claude-sonnet-4-5", "/work/app", 1000, sidechain: true));
             TestLogs.WriteClaude(home, "-work-other", "s2", Line("s2", "r3", "claude-haiku-4-5", "/work/other", 150_000));
+            TestLogs.WriteClaude(home, "-work-bad", "s3", "{ not json");
             _process = await ProbeProcess.StartAsync(ProbeProcess.NewDirectory("data"), home);
             await ProbeProcess.Until(async () =>
             {
                 var sources = await Client.GetFromJsonAsync<DataSourceListResponse>("api/sources", Json);
                 SourceId = sources!.Items.FirstOrDefault(s => s.Requests == 3)?.Id ?? 0;
-                return SourceId > 0 && (await Client.GetFromJsonAsync<AccountListResponse>("api/accounts", Json))!.Items.Count > 0;
+                return SourceId > 0 && (await Client.GetFromJsonAsync<AccountListResponse>("api/accounts", Json))!.Items.Count > 0
+                    && (await Client.GetFromJsonAsync<CollectionStatusResponse>("api/collection/status", Json))!.Sources.Any(s => s.Errors.Count > 0);
             }, "the test logs and account to be collected");
         }
 

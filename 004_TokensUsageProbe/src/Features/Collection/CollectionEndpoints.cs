@@ -71,11 +71,25 @@ internal static class CollectionEndpoints
     /// with it only that file. Answers 202 once the scan is queued.
     /// </summary>
     private static async Task<IResult> ScanAsync(
-        [FromBody] CollectionScanRequest? request,
+        HttpContext http,
         DataSourceRepository repository,
         ClaudeHistoryCollector collector,
         CancellationToken ct)
     {
+        // Read by hand: a bound body would make the route refuse a POST without a JSON body, which
+        // is how the Companion asks for a scan.
+        CollectionScanRequest? request;
+        try
+        {
+            request = http.Request.HasJsonContentType()
+                ? await http.Request.ReadFromJsonAsync<CollectionScanRequest>(ct)
+                : null;
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return ApiProblems.BadRequest("Corpo inválido", "O corpo deve ser um objeto JSON com dataSourceId e path.");
+        }
+
         if (request?.DataSourceId is not { } id)
         {
             if (!string.IsNullOrWhiteSpace(request?.Path))
