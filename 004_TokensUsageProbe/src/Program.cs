@@ -11,6 +11,8 @@ return Run(args);
 static int Run(string[] args)
 {
     var builder = WebApplication.CreateBuilder(ProbeHost.CreateOptions(args));
+    // The dashboard's files are found from a build as well as from a publish, in any environment.
+    builder.WebHost.UseStaticWebAssets();
     builder.Services.ConfigureHttpJsonOptions(options =>
         options.SerializerOptions.TypeInfoResolverChain.Insert(0, ContractsJsonContext.Default));
     builder.Services.AddLocalStorage(builder.Configuration);
@@ -35,6 +37,8 @@ static int Run(string[] args)
     app.MapUsageApi();
 
     app.Map("api/{**rest}", () => TypedResults.NotFound());
+    // The dashboard's routes (/limites, /coleta, ...) are answered by its index.
+    app.MapFallbackToFile("index.html");
 
     return ProbeHost.Run(app);
 }
