@@ -29,33 +29,15 @@ public sealed class SqliteDatabase
     public string Path { get; }
 
     /// <summary>An open connection in WAL mode with the busy timeout set.</summary>
-    public async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken = default)
-    {
-        SqliteConnection connection = await OpenWithoutWalAsync(cancellationToken);
-        try
-        {
-            await using SqliteCommand command = connection.CreateCommand();
-            command.CommandText = "PRAGMA journal_mode = WAL;";
-            await command.ExecuteNonQueryAsync(cancellationToken);
-            return connection;
-        }
-        catch (SqliteException) when (cancellationToken.IsCancellationRequested)
-        {
-            await connection.DisposeAsync();
-            throw new OperationCanceledException(cancellationToken);
-        }
-        catch
-        {
-            await connection.DisposeAsync();
-            throw;
-        }
-    }
+    public async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken = default) =>
+        await RunPragmaAsync(await OpenWithoutWalAsync(cancellationToken), "PRAGMA journal_mode = WAL;",
+            open: false, cancellationToken);
 
     /// <summary>
     /// An open connection that leaves the file's journal mode untouched, for reading an old file
     /// before anything rewrites it.
     /// </summary>
-    public async Task<SqliteConnection> OpenWithoutWalAsync(CancellationToken cancellationToken = default)
+    public Task<SqliteConnection> OpenWithoutWalAsync(CancellationToken cancellationToken = default)
     {
         string? directory = System.IO.Path.GetDirectoryName(Path);
         if (!string.IsNullOrEmpty(directory))
@@ -63,12 +45,22 @@ public sealed class SqliteDatabase
             Directory.CreateDirectory(directory);
         }
 
-        var connection = new SqliteConnection(_connectionString);
+        return RunPragmaAsync(new SqliteConnection(_connectionString),
+            $"PRAGMA busy_timeout = {BusyTimeoutMilliseconds};", open: true, cancellationToken);
+    }
+
+    private static async Task<SqliteConnection> RunPragmaAsync(
+        SqliteConnection connection, string pragma, bool open, CancellationToken cancellationToken)
+    {
         try
         {
-            await connection.OpenAsync(cancellationToken);
+            if (open)
+            {
+                await connection.OpenAsync(cancellationToken);
+            }
+
             await using SqliteCommand command = connection.CreateCommand();
-            command.CommandText = $"PRAGMA busy_timeout = {BusyTimeoutMilliseconds};";
+            command.CommandText = pragma;
             await command.ExecuteNonQueryAsync(cancellationToken);
             return connection;
         }
