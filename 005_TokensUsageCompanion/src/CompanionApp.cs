@@ -58,7 +58,13 @@ public sealed class CompanionApp : Application
         // The field is replaced before the write, so the new settings take effect in this session
         // even when saving to disk fails; the tray and the poller read this field through their
         // getters.
+        var startWithSystemChanged = updated.StartWithSystem != _settings.StartWithSystem;
         _settings = updated;
+        if (startWithSystemChanged)
+        {
+            ApplyStartWithSystem();
+        }
+
         try
         {
             CompanionConfig.Save(_configPath, updated);
@@ -68,6 +74,15 @@ public sealed class CompanionApp : Application
             _log.Warn("Could not save companion.json", ex);
         }
     }
+
+    /// <summary>Makes the login entry follow the StartWithSystem setting.</summary>
+    private void ApplyStartWithSystem() =>
+        StartWithSystem.Apply(
+            _settings.StartWithSystem,
+            ProbeLauncherFactory.CurrentPlatform(),
+            StartWithSystem.CurrentCommand(),
+            _log);
+
     private PanelWindow? _panel;
     private Texts _texts = new(System.Globalization.CultureInfo.CurrentUICulture);
 
@@ -93,6 +108,7 @@ public sealed class CompanionApp : Application
         _log = Log;
         _settings = CompanionConfig.Load(_configPath, _log);
         _texts = new Texts(System.Globalization.CultureInfo.CurrentUICulture);
+        ApplyStartWithSystem();
 
         _http = new HttpClient(new SocketsHttpHandler
         {

@@ -79,7 +79,7 @@ public sealed class ProbeMonitor
     private int _failures;
     private bool _resolved;
     /// <summary>
-    /// Starts as Down with _resolved false; the snapshot is marked stale until a round succeeds or
+    /// Starts as Down with _resolved false; the snapshot is marked pending until a round succeeds or
     /// a second round in a row fails.
     /// </summary>
     private ProbeState _state = ProbeState.Down;
@@ -297,8 +297,8 @@ public sealed class ProbeMonitor
         _resolved = true;
         _status = status;
         _reasons = EvaluateReasons(status);
-        // Any attention reason outranks Healthy, even though the probe answered.
-        _state = _reasons.Count > 0 ? ProbeState.Attention : ProbeState.Healthy;
+        // Any attention reason outranks Ok, even though the probe answered.
+        _state = _reasons.Count > 0 ? ProbeState.Attention : ProbeState.Ok;
 
         // Any healthy round ends the launch episode: the budget and back-off reset so a later
         // outage gets a fresh window of attempts.
@@ -397,11 +397,11 @@ public sealed class ProbeMonitor
 
     private ProbeSnapshot Publish()
     {
-        // Stale is the inverse of _resolved, so the view can tell the initial placeholder Down
+        // Pending is the inverse of _resolved, so the view can tell the initial placeholder Down
         // apart from a confirmed Down.
         Current = new ProbeSnapshot(
             _state,
-            Stale: !_resolved,
+            Pending: !_resolved,
             _status,
             _reasons,
             _attempts,
@@ -421,7 +421,7 @@ public sealed class ProbeMonitor
         // clears its attention.
         if (status.Sources.Any(static s => s.Enabled
             && (s.State is CollectionState.Error
-                or CollectionState.PermissionRequired
+                or CollectionState.FolderNotFound
                 || s.LastErrorCode is not null
                 || s.FilesWithErrors > 0)))
         {
@@ -469,8 +469,8 @@ public sealed class ProbeMonitor
     /// <summary>
     /// A bounded GET — the cancellation token and <see cref="RequestTimeout"/> combined with
     /// a link, so a quitting companion cancels the read and a hung network times it out
-    /// instead of blocking forever. Returns <see langword="null"/> on a non-success status;
-    /// a transport or JSON failure propagates to the caller.
+    /// instead of blocking forever. Returns <see langword="null"/> on a non-success status
+    /// and on a transport, timeout or JSON failure, so the round counts as failed.
     /// </summary>
     /// <remarks>
     /// The body is read with the resolved type information from the contracts module.
@@ -487,14 +487,22 @@ public sealed class ProbeMonitor
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(
             cancellationToken,
             limit.Token);
-        // Unlike ProbeApiClient, transport, timeout and JSON exceptions are not caught here; they
-        // leave PollAsync and RunAsync logs them as a failed round without calling OnFailure.
-        using var response = await _http.GetAsync(route, linked.Token);
-        if (!response.IsSuccessStatusCode)
+        // A refused connection, a timeout or a malformed body is a failed round; only the
+        // caller's cancellation propagates.
+        try
+        {
+            using var response = await _http.GetAsync(route, linked.Token);
+            if (!response.IsSuccessStatusCode)
+            {
+                return null;
+            }
+
+            return await response.Content.ReadFromJsonAsync(typeInfo, linked.Token);
+        }
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested
+            && ex is HttpRequestException or OperationCanceledException or System.Text.Json.JsonException)
         {
             return null;
         }
-
-        return await response.Content.ReadFromJsonAsync(typeInfo, linked.Token);
     }
 }

@@ -1,5 +1,3 @@
-using TokensUsage.Contracts.Snapshots;
-
 namespace TokensUsage.Companion.Ui;
 
 /// <summary>

@@ -232,7 +232,7 @@ public sealed class PanelView : UserControl
         // Three rising bars on the primary-coloured tile.
         var foreground = new SolidColorBrush(_palette.PrimaryOn);
         var icon = new Canvas { Width = 12, Height = 12 };
-        icon.Children.Add(new Path
+        icon.Children.Add(new Avalonia.Controls.Shapes.Path
         {
             Data = Geometry.Parse("M2,9.5 L2,6 M6,9.5 L6,2.5 M10,9.5 L10,4.5"),
             Stroke = foreground,
@@ -288,7 +288,7 @@ public sealed class PanelView : UserControl
         Canvas.SetLeft(hollow, 4);
         Canvas.SetTop(hollow, 4);
         glyph.Children.Add(hollow);
-        glyph.Children.Add(new Path
+        glyph.Children.Add(new Avalonia.Controls.Shapes.Path
         {
             Data = Geometry.Parse("M13,13 L23,23 M23,13 L13,23"),
             Stroke = red,
@@ -398,12 +398,12 @@ public sealed class PanelView : UserControl
     /// <summary>The monthly budget band: level, bar and spent-of-limit text.</summary>
     private StackPanel BudgetBlock(BudgetItem budget)
     {
-        // Over uses red and Near uses amber; any other level uses the primary tone for the fill
+        // Exceeded uses red and Warning uses amber; any other level uses the primary tone for the fill
         // and the OK ink for the label.
         var (tone, ink) = budget.Level switch
         {
-            BudgetLevel.Over => (_palette.Red, _palette.Red),
-            BudgetLevel.Near => (_palette.Amber, _palette.Amber),
+            BudgetLevel.Exceeded => (_palette.Red, _palette.Red),
+            BudgetLevel.Warning => (_palette.Amber, _palette.Amber),
             _ => (_palette.Primary, _palette.OkInk),
         };
 
