@@ -13,7 +13,9 @@ public static class Program
     public static int Main(string[] args)
     {
         // Une seule instance : une seconde s'arrête aussitôt.
-        using var guard = new System.Threading.Mutex(true, MutexName, out var alone);
+        // One per user: on Linux and macOS a "session" is the terminal's, so the login entry and a
+        // copy started from a terminal would not see each other; Windows keeps its login session.
+        using var guard = new System.Threading.Mutex(true, MutexName, new System.Threading.NamedWaitHandleOptions { CurrentSessionOnly = OperatingSystem.IsWindows() }, out var alone);
 
         // The mutex is requested already owned; if another process holds it, this copy exits with
         // 0 before creating any UI.
@@ -48,5 +50,5 @@ public static class Program
                 ShowInDock = false,
             });
 
-    private const string MutexName = @"Local\TokensUsage.Companion";
+    private const string MutexName = "TokensUsage.Companion";
 }
