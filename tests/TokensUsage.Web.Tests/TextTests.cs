@@ -4,6 +4,8 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
+using TokensUsage.Contracts;
+using TokensUsage.Web.Services;
 
 namespace TokensUsage.Web.Tests;
 
@@ -58,6 +60,12 @@ public class TextTests : WebTest
             }
         }
     }
+
+    [Theory]
+    [InlineData(BreakdownDimension.Tool)]
+    [InlineData(BreakdownDimension.ToolProject)]
+    public void Breakdown_rows_by_tool_show_the_tool_name(BreakdownDimension dimension) =>
+        Assert.Equal(Text("SourceTool_ClaudeCode"), Services.GetRequiredService<UsageLabels>().Row(dimension, new BreakdownRow("ClaudeCode", null, null!, 1m)));
 
     private sealed class Recording(IStringLocalizer inner, ConcurrentBag<string> lookedUp) : IStringLocalizer<SharedResource>
     {

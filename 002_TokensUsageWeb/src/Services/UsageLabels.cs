@@ -68,6 +68,7 @@ public sealed partial class UsageLabels(IStringLocalizer<SharedResource> localiz
         BreakdownDimension.Model => Model(row.Key),
         BreakdownDimension.Effort => Translated("Effort_", row.Key),
         BreakdownDimension.Speed => Translated("Speed_", row.Key),
+        BreakdownDimension.Tool or BreakdownDimension.ToolProject => Translated("SourceTool_", row.Key),
         _ => string.IsNullOrWhiteSpace(row.Label) ? row.Key : row.Label,
     };
 
