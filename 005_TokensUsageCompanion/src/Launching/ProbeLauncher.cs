@@ -12,7 +12,6 @@ namespace TokensUsage.Companion.Launching;
 public sealed class ProbeLauncher(ProbeLocation? probe, IProcessStarter starter, ICompanionLog log) : IProbeLauncher
 {
     public const int PortInUse = 10;
-    public const int StartFailed = 11;
     public const int AlreadyRunning = 12;
 
     /// <summary>How long a fresh probe is watched for an early exit.</summary>
