@@ -1,11 +1,9 @@
-using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using TokensUsage.Contracts;
 using TokensUsage.Core.Pricing;
 using TokensUsage.Probe.Collection;
 using TokensUsage.Probe.Storage;
 using TokensUsage.Probe.Tests.Infrastructure;
-using ZstdSharp;
 
 namespace TokensUsage.Probe.Tests;
 
@@ -53,10 +51,10 @@ public sealed class CollectionTests
     public async Task A_codex_archive_is_read_or_refused_with_its_code(string content, long maxDecompressed, string? code, int events)
     {
         string home = ProbeProcess.NewDirectory("home"), root = Path.Combine(home, ".codex");
-        byte[] plain = Encoding.UTF8.GetBytes(string.Join('\n', TestLogs.CodexSession("cx1", "/work/codex", (1000, 200), (3000, 400))) + "\n");
-        string file = Path.Combine(root, "sessions", "2025", "rollout.jsonl.zst");
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllBytes(file, content == "zstd" ? new Compressor().Wrap(plain).ToArray() : plain);
+        string[] lines = TestLogs.CodexSession("cx1", "/work/codex", (1000, 200), (3000, 400));
+        string file = content == "zstd"
+            ? TestLogs.WriteCodexArchive(home, "2025/rollout.jsonl.zst", lines)
+            : TestLogs.WriteCodex(home, "2025/rollout.jsonl.zst", lines);
         var (usage, id) = await NewDatabaseAsync("Codex", root);
         var status = new CollectionStatusStore(id, root);
         var processor = new HistoryFileProcessor(id, new CodexAdapter(), usage, Calculator, TimeProvider.System, status, NullLogger.Instance,
