@@ -29,8 +29,6 @@ internal sealed class SourceCollector : IDisposable
     private readonly Dictionary<string, FileSystemWatcher> _watchers = new(StringComparer.Ordinal);
     /// <summary>Files asked for by name: read even when their length and time match the checkpoint.</summary>
     private readonly HashSet<string> _verify = new(StringComparer.Ordinal);
-    /// <summary>The ignored-line count each file's checkpoint holds, summed into the status.</summary>
-    private readonly Dictionary<string, long> _linesIgnored = new(StringComparer.Ordinal);
     private CancellationTokenSource? _stop;
     private Task? _loop;
     private int _changed;
@@ -221,7 +219,8 @@ internal sealed class SourceCollector : IDisposable
         });
 
         int processed = 0, newFiles = 0, newRequests = 0;
-        long duplicates = 0;
+        // The ignored lines of every file: what a read counted, else what its checkpoint holds.
+        long duplicates = 0, linesIgnored = 0;
         foreach (var (fullPath, relativePath) in files)
         {
             ct.ThrowIfCancellationRequested();
@@ -233,20 +232,19 @@ internal sealed class SourceCollector : IDisposable
             if (result.Kind is FileScanKind.Read or FileScanKind.Skipped) { processed++; }
             if (result.Kind == FileScanKind.Read)
             {
-                _linesIgnored[relativePath] = result.LinesIgnored;
+                linesIgnored += result.LinesIgnored;
                 if (result.IsNewFile) { newFiles++; }
                 newRequests += result.Upsert.Inserted;
                 duplicates += result.Upsert.DuplicatesInOtherSources;
             }
-            else if (checkpoint is not null)
+            else
             {
-                _linesIgnored.TryAdd(relativePath, checkpoint.LinesIgnored);
+                linesIgnored += checkpoint?.LinesIgnored ?? 0;
             }
             if (importing) { Status.Update(s => s with { FilesProcessed = processed }); }
         }
 
         var present = files.Select(f => f.RelativePath).ToHashSet(StringComparer.Ordinal);
-        foreach (var gone in _linesIgnored.Keys.Where(k => !present.Contains(k)).ToList()) { _linesIgnored.Remove(gone); }
         Status.RetainErrors(present);
         var now = _clock.GetUtcNow();
         Status.Update(s => s with
@@ -261,7 +259,7 @@ internal sealed class SourceCollector : IDisposable
             FilesProcessed = processed,
             LastErrorCode = null,
             DuplicatesSkipped = s.DuplicatesSkipped + duplicates,
-            LinesIgnored = _linesIgnored.Values.Sum(),
+            LinesIgnored = linesIgnored,
         });
     }
 
