@@ -255,7 +255,6 @@ internal sealed class SourceCollector : IDisposable
             LastScanNewFiles = newFiles,
             LastScanNewRequests = newRequests,
             InitialImportCompletedAt = s.InitialImportCompletedAt ?? now,
-            FilesTotal = files.Count,
             FilesProcessed = processed,
             LastErrorCode = null,
             DuplicatesSkipped = s.DuplicatesSkipped + duplicates,
