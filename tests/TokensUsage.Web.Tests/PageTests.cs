@@ -15,7 +15,11 @@ public class PageTests : WebTest
     [Theory]
     [InlineData("", "OverviewTitle", "api/summary")]
     [InlineData("limites", "LimitsTitle", "api/limits")]
+    [InlineData("detalhamento?dim=Project", "DimensionTitle_Project", "api/breakdown")]
+    [InlineData("detalhamento?dim=Model", "DimensionTitle_Model", "api/breakdown")]
     [InlineData("detalhamento?dim=Tool", "DimensionTitle_Tool", "api/breakdown")]
+    [InlineData("detalhamento?dim=Day", "DimensionTitle_Day", "api/breakdown")]
+    [InlineData("detalhamento?dim=ToolProject", "DimensionTitle_ToolProject", "api/breakdown")]
     [InlineData("sessoes", "SessionsTitle", "api/sessions")]
     [InlineData("requisicoes?filter=FastMode", "ExpensiveFilter_FastMode", "api/requests/expensive")]
     [InlineData("orcamento", "BudgetsTitle", "api/budgets")]
@@ -30,17 +34,11 @@ public class PageTests : WebTest
         app.WaitForAssertion(() => Assert.Contains(Probe.Calls, c => c.Path == call));
     }
 
-    /// <summary>Every dimension of the Breakdown menu and every preset of the period selector reach the Probe as names it accepts.</summary>
+    /// <summary>Every preset of the period selector reaches the Probe as a name it accepts.</summary>
     [Fact]
-    public void Breakdown_menu_and_period_presets_send_names_the_Probe_knows()
+    public void Period_presets_send_names_the_Probe_knows()
     {
         var nav = Services.GetRequiredService<NavigationManager>();
-        foreach (var dim in new[] { "Project", "Model", "Tool", "Day", "ToolProject" })
-        {
-            nav.NavigateTo($"detalhamento?dim={dim}");
-            var page = Render<Breakdown>();
-            page.WaitForAssertion(() => Assert.Contains(Text($"DimensionTitle_{dim}"), Shown(page)));
-        }
         var selector = Render<PeriodSelector>(p => p.Add(x => x.Value, PeriodRange.Default));
         for (var i = 0; i < 4; i++)
         {
