@@ -24,7 +24,6 @@ internal static class CollectionEndpoints
     }
 
     private static async Task<IResult> GetStatusAsync(
-        HttpContext http,
         ProbeInfo probe,
         IServer server,
         UsageQueries queries,
@@ -34,10 +33,9 @@ internal static class CollectionEndpoints
         DatabaseProtection protection,
         CancellationToken ct)
     {
-        // The address the server bound, else the one this request reached (a test host binds none).
-        var address = server.Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault()
-            ?? $"{http.Request.Scheme}://{http.Request.Host}";
-        var port = Uri.TryCreate(address, UriKind.Absolute, out var uri) ? uri.Port : http.Connection.LocalPort;
+        // The address the server bound.
+        var address = server.Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var port = new Uri(address).Port;
         var (sessions, requests) = await queries.GetCountsAsync(ct);
         var items = await sources.ListAsync(ct);
         var statuses = items.Select(item =>
