@@ -15,8 +15,6 @@ public sealed class ProbeFixture : IAsyncLifetime
 
     public ProbeProcess Probe { get; private set; } = null!;
 
-    public HttpClient Client => Probe.Client;
-
     public async Task InitializeAsync()
     {
         string home = ProbeProcess.NewDirectory("home");
@@ -33,9 +31,9 @@ public sealed class ProbeFixture : IAsyncLifetime
     }
 
     /// <summary>The requests of the default period, as <c>api/export?format=json</c> lists them.</summary>
-    public async Task<List<JsonElement>> ExportAsync(string query = "")
+    public async Task<List<JsonElement>> ExportAsync()
     {
-        using JsonDocument document = JsonDocument.Parse(await Client.GetStringAsync("api/export?format=json" + query));
+        using JsonDocument document = JsonDocument.Parse(await Probe.Client.GetStringAsync("api/export?format=json"));
         return document.RootElement.EnumerateArray().Select(row => row.Clone()).ToList();
     }
 

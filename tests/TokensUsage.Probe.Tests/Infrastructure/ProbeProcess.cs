@@ -15,20 +15,14 @@ public sealed class ProbeProcess : IAsyncDisposable
     private readonly Process _process;
     private readonly StringBuilder _output = new();
 
-    private ProbeProcess(Process process, string dataDirectory, string home, int port)
+    private ProbeProcess(Process process, string home, int port)
     {
         _process = process;
-        DataDirectory = dataDirectory;
         Home = home;
-        Port = port;
         Client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/"), Timeout = TimeSpan.FromSeconds(30) };
     }
 
-    public string DataDirectory { get; }
-
     public string Home { get; }
-
-    public int Port { get; }
 
     public HttpClient Client { get; }
 
@@ -68,7 +62,7 @@ public sealed class ProbeProcess : IAsyncDisposable
         }
 
         var process = new Process { StartInfo = start };
-        var probe = new ProbeProcess(process, dataDirectory, home, chosen);
+        var probe = new ProbeProcess(process, home, chosen);
         process.OutputDataReceived += (_, e) => probe.Append(e.Data);
         process.ErrorDataReceived += (_, e) => probe.Append(e.Data);
         process.Start();
@@ -128,7 +122,7 @@ public sealed class ProbeProcess : IAsyncDisposable
         Client.Dispose();
     }
 
-    public static int FreePort()
+    private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -16,20 +16,20 @@ public static class TestLogs
     public static string Recent(int minutesAgo = 10) =>
         DateTimeOffset.UtcNow.AddMinutes(-minutesAgo).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
 
-    public static string ClaudeLine(string sessionId, string requestId, long input = 1000, long output = 500, string model = ClaudeModel, string cwd = "/work/demo", int minutesAgo = 10) =>
+    public static string ClaudeLine(string sessionId, string requestId, long input = 1000, long output = 500) =>
         JsonSerializer.Serialize(new
         {
             type = "assistant",
             sessionId,
             requestId,
-            timestamp = Recent(minutesAgo),
-            cwd,
+            timestamp = Recent(),
+            cwd = "/work/demo",
             gitBranch = "main",
             version = "2.0.0",
             message = new
             {
                 id = "msg_" + requestId,
-                model,
+                model = ClaudeModel,
                 usage = new { input_tokens = input, output_tokens = output, cache_read_input_tokens = 0, cache_creation_input_tokens = 0 },
             },
         });
@@ -86,9 +86,9 @@ public static class TestLogs
     }
 
     /// <summary>A Pi session: the header line, then one assistant message per response.</summary>
-    public static string[] PiSession(string sessionId, string cwd = "/work/pi", params (string ResponseId, long Input, long Output)[] responses)
+    public static string[] PiSession(string sessionId, params (string ResponseId, long Input, long Output)[] responses)
     {
-        var lines = new List<string> { JsonSerializer.Serialize(new { type = "session", id = sessionId, cwd, timestamp = Recent() }) };
+        var lines = new List<string> { JsonSerializer.Serialize(new { type = "session", id = sessionId, cwd = "/work/pi", timestamp = Recent() }) };
         foreach ((string responseId, long input, long output) in responses)
         {
             lines.Add(JsonSerializer.Serialize(new
