@@ -25,8 +25,6 @@ public sealed class ProbeFixture : IAsyncLifetime
         TestLogs.WriteCodexArchive(home, "2025/01/02/rollout-b.jsonl.zst", TestLogs.CodexSession(CodexArchivedSession, turns: [(900, 100)]));
         TestLogs.WritePi(home, "--work-pi--", "session-a", TestLogs.PiSession(PiSession, responses: [("resp_1", 700, 120)]));
         Probe = await ProbeProcess.StartAsync(ProbeProcess.NewDirectory("data"), home);
-        await ProbeProcess.Until(async () => (await ExportAsync()).Select(row => row.GetProperty("tool").GetString()).Distinct().Count() >= 3,
-            "the three tools' requests to be collected");
         await ProbeProcess.Until(async () => (await ExportAsync()).Count == 5, "the five requests to be collected");
     }
 
