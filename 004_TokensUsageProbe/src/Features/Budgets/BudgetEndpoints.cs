@@ -43,7 +43,7 @@ internal static class BudgetEndpoints
             request.Scope == BudgetScope.Project ? BudgetScopes.Project : BudgetScopes.Global,
             projectPath,
             request.Period == BudgetPeriod.Monthly ? BudgetPeriods.Monthly : BudgetPeriods.Daily,
-            (long)Math.Round(request.LimitUsd * Money.NanosPerUsd, MidpointRounding.AwayFromZero),
+            (long)(Money.RoundToNanos(request.LimitUsd) * Money.NanosPerUsd),
             ct);
         return TypedResults.Ok(await budgets.ToItemAsync(budget, budgets.Today, ct));
     }
