@@ -15,8 +15,6 @@ public sealed class ProbeFixture : IAsyncLifetime
 
     public ProbeProcess Probe { get; private set; } = null!;
 
-    public HttpClient Client => Probe.Client;
-
     public async Task InitializeAsync()
     {
         string home = ProbeProcess.NewDirectory("home");
@@ -27,15 +25,13 @@ public sealed class ProbeFixture : IAsyncLifetime
         TestLogs.WriteCodexArchive(home, "2025/01/02/rollout-b.jsonl.zst", TestLogs.CodexSession(CodexArchivedSession, turns: [(900, 100)]));
         TestLogs.WritePi(home, "--work-pi--", "session-a", TestLogs.PiSession(PiSession, responses: [("resp_1", 700, 120)]));
         Probe = await ProbeProcess.StartAsync(ProbeProcess.NewDirectory("data"), home);
-        await ProbeProcess.Until(async () => (await ExportAsync()).Select(row => row.GetProperty("tool").GetString()).Distinct().Count() >= 3,
-            "the three tools' requests to be collected");
         await ProbeProcess.Until(async () => (await ExportAsync()).Count == 5, "the five requests to be collected");
     }
 
     /// <summary>The requests of the default period, as <c>api/export?format=json</c> lists them.</summary>
-    public async Task<List<JsonElement>> ExportAsync(string query = "")
+    public async Task<List<JsonElement>> ExportAsync()
     {
-        using JsonDocument document = JsonDocument.Parse(await Client.GetStringAsync("api/export?format=json" + query));
+        using JsonDocument document = JsonDocument.Parse(await Probe.Client.GetStringAsync("api/export?format=json"));
         return document.RootElement.EnumerateArray().Select(row => row.Clone()).ToList();
     }
 
