@@ -9,11 +9,8 @@ namespace TokensUsage.Web.Components;
 /// </summary>
 public partial class ApiStateView<TValue> where TValue : class
 {
-    /// <summary>
-    /// Shared by every closed generic instance, so ids stay unique on the page across all TValue
-    /// types.
-    /// </summary>
-    private static int counter;
+    // The id counter lives in the non-generic ApiStateViewIds below: a static field here would be
+    // separate for each closed generic type, so two TValue types could hand out the same id.
 
     [Parameter] public ApiResult<TValue>? Result { get; set; }
 
@@ -33,7 +30,7 @@ public partial class ApiStateView<TValue> where TValue : class
     /// Each instance takes its own id once, so several state cards on one page never share an
     /// aria-labelledby target.
     /// </summary>
-    private readonly string TitleId = $"state-title-{Interlocked.Increment(ref counter)}";
+    private readonly string TitleId = $"state-title-{Interlocked.Increment(ref ApiStateViewIds.counter)}";
 
     /// <summary>Creates a heading element whose id is the one the outer &lt;section&gt; links to with aria-labelledby.</summary>
     private RenderFragment Heading(string text) => builder =>
@@ -48,4 +45,13 @@ public partial class ApiStateView<TValue> where TValue : class
 
     /// <summary>Authority (host:port) of this browser app's origin, built from BaseUri.</summary>
     private string Authority => new Uri(Navigation.BaseUri).Authority;
+}
+
+/// <summary>
+/// Shared by every closed generic instance, so ids stay unique on the page across all TValue
+/// types.
+/// </summary>
+file static class ApiStateViewIds
+{
+    internal static int counter;
 }
