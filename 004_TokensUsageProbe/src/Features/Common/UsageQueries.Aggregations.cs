@@ -223,7 +223,7 @@ internal sealed class UsageQueries
 
     internal static string UnpricedModelsSql(SourceFilter source)
     => "SELECT model, provider, COUNT(*), MAX(timestamp_utc)\r\n" +
-       $"FROM usage_events WHERE {UnpricedCondition}" + source.AndCondition("usage_events", true) + "\r\n" +
+       $"FROM usage_events WHERE {UnpricedCondition}" + source.AndCondition("usage_events", false) + "\r\n" +
        "GROUP BY model, provider ORDER BY MAX(timestamp_utc) DESC, model, provider";
 
     public async Task<IReadOnlyList<UnpricedModel>> GetUnpricedModelsAsync(
