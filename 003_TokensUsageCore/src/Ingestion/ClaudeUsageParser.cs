@@ -264,7 +264,7 @@ public static partial class ClaudeUsageParser
                 if (value.ValueKind != JsonValueKind.Number
                     || !value.TryGetDecimal(out var amount)
                     || amount < 0m
-                    || amount > 1_000_000m)
+                    || amount > ReportedCostLimits.MaximumUsd)
                 {
                     return false;
                 }
