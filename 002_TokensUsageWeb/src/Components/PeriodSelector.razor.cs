@@ -8,7 +8,7 @@ using TokensUsage.Web.Services;
 namespace TokensUsage.Web.Components;
 
 /// <summary>
-/// RF-008 — Seletor de período inline: quatro
+/// Seletor de período inline: quatro
 /// predefinições + <c>Personalizado…</c> com revelação progressiva.
 /// Lista curta de botões &ldquo;segurados&rdquo; (<c>aria-pressed</c>), sem
 /// rádio, listbox nem combobox. As predefinições <b>navegam</b>

@@ -8,7 +8,7 @@ using TokensUsage.Web.Services;
 namespace TokensUsage.Web.Components;
 
 /// <summary>
-/// RF-012 — Nota de preços: data de verificação e versão da tabela de
+/// Nota de preços: data de verificação e versão da tabela de
 /// preços com link para &ldquo;precos&rdquo;, ou — em falha — nota de
 /// indisponibilidade. Buscada no mount, em background.
 /// </summary>
