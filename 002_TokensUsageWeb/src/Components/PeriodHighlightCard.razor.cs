@@ -155,7 +155,7 @@ public class PeriodHighlightCard : ComponentBase, IDisposable
         if (problem is not null)
         {
             // An invalid range shows its error and keeps the previous figure and range untouched.
-            errorText = L[problem, 366].Value;
+            errorText = L[problem, PeriodRange.MaxDays].Value;
             return;
         }
 

@@ -225,9 +225,9 @@ public class PeriodSelector : ComponentBase
                 builder.AddAttribute(50, "id", "period-error");
                 builder.AddAttribute(51, "class", "field-error");
                 builder.AddAttribute(52, "role", "alert");
-                // The extra argument 366 is passed to the localizer as a format argument for the
-                // error text.
-                builder.AddContent(53, L[errorKey, 366].Value);
+                // The extra argument PeriodRange.MaxDays is passed to the localizer as a format argument
+                // for the error text.
+                builder.AddContent(53, L[errorKey, PeriodRange.MaxDays].Value);
                 builder.CloseElement();
             }
 

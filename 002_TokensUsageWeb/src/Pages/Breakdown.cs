@@ -262,9 +262,9 @@ public class Breakdown : ComponentBase, IDisposable
 
             builder.OpenElement(43, "p");
             builder.AddAttribute(44, "role", "alert");
-            // periodError is a resource key, and 366 is passed as the format argument for that
-            // message.
-            builder.AddContent(45, L[periodError, 366].Value);
+            // periodError is a resource key, and PeriodRange.MaxDays is passed as the format argument
+            // for that message.
+            builder.AddContent(45, L[periodError, PeriodRange.MaxDays].Value);
             builder.CloseElement();
 
             builder.OpenElement(46, "button");

@@ -270,7 +270,7 @@ public class ExpensiveRequests : ComponentBase, IDisposable
             builder.AddMarkupContent(33, "\r\n        ");
             builder.OpenElement(34, "p");
             builder.AddAttribute(35, "role", "alert");
-            builder.AddContent(36, L[periodError, 366].Value);
+            builder.AddContent(36, L[periodError, PeriodRange.MaxDays].Value);
             builder.CloseElement();
             builder.AddMarkupContent(37, "\r\n        ");
             builder.OpenElement(38, "button");
