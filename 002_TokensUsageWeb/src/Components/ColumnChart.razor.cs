@@ -107,12 +107,12 @@ public class ColumnChart : ComponentBase
             var p = Points[i];
             double cx = g.Left + slot * (i + 0.5);
             // Kladná hodnota má výšku alespoň 2 jednotky, aby sloupec nezmizel.
-            double calc = p.Value <= 0m ? 0 : Math.Max(2, (double)(p.Value / maxValue) * plotH);
+            double barH = p.Value <= 0m ? 0 : Math.Max(2, (double)(p.Value / maxValue) * plotH);
             bars.Add(new Bar(
                 X: cx - barW / 2,
-                Y: baseline - calc,
+                Y: baseline - barH,
                 W: barW,
-                H: calc,
+                H: barH,
                 Highlight: HighlightLabel != null && i == Points.Count - 1,
                 Tooltip: $"{p.Label}: {p.ValueText}"));
             if (i % stride == 0) xLabels.Add(new XLabel(cx, p.AxisLabel));
