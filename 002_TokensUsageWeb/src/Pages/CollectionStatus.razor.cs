@@ -1157,9 +1157,9 @@ public partial class CollectionStatus : ComponentBase, IDisposable
     /// only, so it passes through as is when a wording is missing.</summary>
     private string ErrorText(string code)
     {
-        var key = L["CollectionError_" + code];
+        var localized = L["CollectionError_" + code];
         // An unmapped code is shown as it is, so a new collector code is never hidden.
-        return key.ResourceNotFound ? code : key.Value;
+        return localized.ResourceNotFound ? code : localized.Value;
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
