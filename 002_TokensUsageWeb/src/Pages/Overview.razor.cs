@@ -114,7 +114,7 @@ public partial class Overview : IDisposable
     {
         if (summary.Last30Days.Count == 0)
         {
-            return (string)L["CostPerDay"];
+            return L["CostPerDay"];
         }
 
         // The list is known to be non-empty here, so MaxBy cannot return null.
