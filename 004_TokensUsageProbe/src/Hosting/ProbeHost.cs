@@ -99,7 +99,7 @@ public static class ProbeHost
                 "Another instance of Tokômetro is already using this data directory; this one exits.");
             // Exit code 12 means another instance owns the lock, distinct from 10 (port in use)
             // and 11 (any other start failure), so a host can tell the three apart.
-            return 12;
+            return ProbeExitCodes.AlreadyRunning;
         }
         // The using block also releases the lock when app.Run throws, so a failed start never
         // leaves the data directory locked.
@@ -110,7 +110,7 @@ public static class ProbeHost
             try
             {
                 app.Run();
-                return 0;
+                return ProbeExitCodes.Ok;
             }
             catch (Exception ex)
             {
@@ -126,7 +126,7 @@ public static class ProbeHost
                     // this token, so its meaning must not change.
                     new ProbeStartError("port-in-use", address, message, time.GetUtcNow())
                         .TryWrite(dataDirectory);
-                    return 10;
+                    return ProbeExitCodes.PortInUse;
                 }
                 return ReportStartFailure(logger, time, dataDirectory, address, ex);
             }
@@ -142,7 +142,7 @@ public static class ProbeHost
         // The code literal matches ProbeStartError.StartFailedCode.
         new ProbeStartError("start-failed", address, message, time.GetUtcNow())
             .TryWrite(dataDirectory);
-        return 11;
+        return ProbeExitCodes.StartFailed;
     }
 
     /// <summary>
