@@ -84,7 +84,7 @@ public static class CostMapper
     {
         // Negative values are rejected too. The upper bound keeps usd * 1e9 within both decimal
         // and long: 9e9 USD is 9e18 nanos, just under long.MaxValue (about 9.22e18).
-        if (usd is < 0 or > 9_000_000_000m) return null;
+        if (usd is < 0 or > MaximumUsdInNanos) return null;
 
         // For example, 0.0000000025 USD becomes 2.5 nanos, which rounds to 3.
         decimal nanos = decimal.Round(usd * NanosPerUsd, 0, MidpointRounding.AwayFromZero);

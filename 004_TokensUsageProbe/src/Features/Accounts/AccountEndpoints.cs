@@ -236,7 +236,7 @@ internal static class AccountEndpoints
     private static IResult InvalidLabel()
         => ApiProblems.BadRequest(
             "Apelido inválido",
-            $"O apelido deve ter de 1 a {40} caracteres, sem espaço nas pontas nem caracteres de controle.");
+            $"O apelido deve ter de 1 a {DataSourceLabels.MaxLength} caracteres, sem espaço nas pontas nem caracteres de controle.");
 
     private static IResult InvalidWeeklyReset()
         => ApiProblems.BadRequest(

@@ -205,7 +205,7 @@ internal sealed class LimitsService(
             long? predecessor = await queries.GetPreviousTimestampAsync(
                 from.ToUnixTimeMilliseconds(), filter, ct);
             // A predecessor five hours or more before the earliest message marks the boundary.
-            if (predecessor is null || timestamps[0] - predecessor.Value >= 18_000_000L)
+            if (predecessor is null || timestamps[0] - predecessor.Value >= FiveHourBlocks.LengthMs)
                 break;
 
             DateTimeOffset newFrom = from - ChainLookBackStep;
