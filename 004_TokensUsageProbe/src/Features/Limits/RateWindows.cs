@@ -56,6 +56,6 @@ internal static class FiveHourBlocks
         }
 
         // The window's end is exclusive, so when now equals EndMs the block is no longer active.
-        return last is { } window2 && nowMs < window2.EndMs ? window2 : null;
+        return last is { } newest && nowMs < newest.EndMs ? newest : null;
     }
 }

@@ -39,7 +39,7 @@ internal static class SummaryEndpoints
             return error;
         }
 
-        var sourceId = resolution.Filter;
+        var filter = resolution.Filter;
         var today = periods.Today;
         var monthStart = PeriodResolver.MonthStart(today);
         var month = periods.Range(monthStart, today);
@@ -51,24 +51,24 @@ internal static class SummaryEndpoints
 
         // Current-month cost runs up to the end of the civil month, but only for the global
         // dashboard: a per-account/tool filter stops at today.
-        var seriesTo = sourceId.IsEmpty ? PeriodResolver.MonthEnd(today) : today;
+        var seriesTo = filter.IsEmpty ? PeriodResolver.MonthEnd(today) : today;
         var seriesRange = periods.Range(seriesFrom, seriesTo);
 
         // Independent query paths fan out concurrently; the budget read additionally needs the
         // monthly series for the global dashboard, so it waits for seriesTask inside its continuation.
         var seriesTask = Task.Run(
-            () => queries.GetDailyAsync(seriesRange, project: null, sourceId, ct), ct);
+            () => queries.GetDailyAsync(seriesRange, project: null, filter, ct), ct);
         var modelsTask = Task.Run(() => breakdown.LoadGroupsAsync(
-            month, BreakdownDimension.Model, sourceId, ct), ct);
+            month, BreakdownDimension.Model, filter, ct), ct);
         var projectsTask = Task.Run(() => breakdown.LoadGroupsAsync(
-            month, BreakdownDimension.Project, sourceId, ct), ct);
+            month, BreakdownDimension.Project, filter, ct), ct);
         var attentionTask = Task.Run(() => scanner.ScanAsync(
-            month, static c => c.AnyExpensive, limit: 5, includeAllRows: false, sourceId, ct), ct);
-        var hasDataTask = Task.Run(() => queries.HasDataAsync(sourceId, ct), ct);
+            month, static c => c.AnyExpensive, limit: 5, includeAllRows: false, filter, ct), ct);
+        var hasDataTask = Task.Run(() => queries.HasDataAsync(filter, ct), ct);
         // Only the global dashboard passes the series to the budget read. A filtered request
         // passes null and does not wait on seriesTask.
         var budgetTask = Task.Run(async () => await budgets.GetGlobalMonthlyAsync(today,
-            sourceId.IsEmpty ? await seriesTask : null, ct), ct);
+            filter.IsEmpty ? await seriesTask : null, ct), ct);
 
         // Await all tasks together so a fault in any one surfaces here, before partial results are
         // read below.
