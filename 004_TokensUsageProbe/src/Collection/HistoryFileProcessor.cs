@@ -262,7 +262,7 @@ internal sealed class HistoryFileProcessor
                 archiveCompressedInput = new IoCaptureStream(stream);
                 // Optional hook that wraps the compressed input before it is decompressed.
                 var compressedInput = _archiveInputDecorator is null
-                    ? (Stream)archiveCompressedInput
+                    ? archiveCompressedInput
                     : _archiveInputDecorator(archiveCompressedInput);
                 zstd = new ZstandardStream(compressedInput, _archiveLimits.ToOptions(), leaveOpen: true);
                 source = new LimitedReadStream(zstd, _archiveLimits.MaxDecompressedBytes);

@@ -450,7 +450,7 @@ public sealed class UsageRepository
         {
             // Null or unparseable text becomes a null reported cost instead of an error.
             decimal? reportedCost = this.ReportedCostUsd != null && decimal.TryParse(this.ReportedCostUsd, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal parsed)
-                ? (decimal?)parsed
+                ? parsed
                 : null;
             TokenCounts tokens = new TokenCounts(this.InputTokens, this.OutputTokens, this.CacheReadTokens, this.CacheWrite5mTokens, this.CacheWrite1hTokens, this.CacheWriteUnspecifiedTokens, this.ThinkingTokens);
             return new UsageEvent(this.Source, this.EventKey, this.Revision, DateTimeOffset.FromUnixTimeMilliseconds(this.TimestampUtc), this.SessionId, this.RequestId, this.Model, tokens, this.Speed, this.ServiceTier, this.InferenceGeo, this.WebSearchRequests, this.Effort, this.ProjectPath, this.GitBranch, this.IsSidechain != 0, this.AgentId, this.AttributionAgent, this.ClientVersion, reportedCost, this.Provider);

@@ -67,13 +67,11 @@ internal sealed class StatuslineService(DataSourceRepository sources,
         // Starts as unattributed with nothing stored; it is replaced only when an account
         // resolves, so an empty filtered list never triggers the source lookup.
         var outcome = new StatuslineOutcome(windows.Count, false, 0);
-        long accountId;
 
         // Short-circuits on zero plausible windows, so a payload holding only stale resets costs
         // no database read.
-        if (windows.Count > 0 && await ResolveAccountAsync(payload.TranscriptPath, ct) is { } resolved)
+        if (windows.Count > 0 && await ResolveAccountAsync(payload.TranscriptPath, ct) is { } accountId)
         {
-            accountId = resolved;
             var stored = 0;
             foreach (var window in windows)
             {
