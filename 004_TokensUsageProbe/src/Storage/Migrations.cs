@@ -81,7 +81,7 @@ CREATE TABLE outbox (
     sent_utc INTEGER
 );");
 
-    /// <summary>Enriquecimento multi-fonte (monitor/03/02): `data_sources` identifica a origem declarada (ADR-050),
+    /// <summary>Enriquecimento multi-fonte: `data_sources` identifica a origem declarada (ADR-050),
     /// as chaves de evento passam a começar pelo `data_source_id`, e o checkpoint vira um por fonte. Rebuild com
     /// dados: a migração aumenta o WAL temporariamente e, por serialização, fala como um escritor (a grande exige
     /// a mesma nota operacional da ADR-053).</summary>
@@ -186,7 +186,7 @@ FROM file_checkpoints;
 DROP TABLE file_checkpoints;
 ALTER TABLE file_checkpoints_v2 RENAME TO file_checkpoints;");
 
-    /// <summary>Identidade da conta (monitor/03/03): `accounts` + a ligação por fonte com intervalos de vigência.</summary>
+    /// <summary>Identidade da conta: `accounts` + a ligação por fonte com intervalos de vigência.</summary>
     private static readonly Migration V3 = new(3, "accounts", @"
 CREATE TABLE accounts (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -212,7 +212,7 @@ CREATE TABLE data_source_accounts (
 CREATE UNIQUE INDEX ux_data_source_accounts_open ON data_source_accounts (data_source_id) WHERE valid_to_utc IS NULL;
 CREATE INDEX ix_data_source_accounts_account ON data_source_accounts (account_id);");
 
-    /// <summary>Índices para o agregador diário e de faturação (monitor/03/05): cobrem a janela temporal compilada
+    /// <summary>Índices para o agregador diário e de faturação: cobrem a janela temporal compilada
     /// no SQLite e a procura dos eventos por preço desconhecido.</summary>
     private static readonly Migration V4 = new(4, "period_indexes", @"
 CREATE INDEX ix_usage_events_period_covering ON usage_events (
@@ -222,13 +222,13 @@ CREATE INDEX ix_usage_events_period_covering ON usage_events (
 CREATE INDEX ix_usage_events_unpriced ON usage_events (model, timestamp_utc, data_source_id)
     WHERE cost_nanos IS NULL OR COALESCE(cost_status, '') = 'unpriced' COLLATE NOCASE;");
 
-    /// <summary>Hipótese B (monitor/11/03): a família do evento passa a vir do polling e da coluna por linha. O DEFAULT
+    /// <summary>Hipótese B: a família do evento passa a vir do polling e da coluna por linha. O DEFAULT
     /// única e exclusivamente a migração: 'anthropic' é o valor que o discriminador unitário marcava para todo o
     /// catálogo.</summary>
     private static readonly Migration V5 = new(5, "event-provider",
         "ALTER TABLE usage_events ADD COLUMN provider TEXT NOT NULL DEFAULT 'anthropic';");
 
-    /// <summary>Agenda semanal conhecida (monitor/09/07): dia é o número de DayOfWeek (0 = domingo, D28); minuto é o
+    /// <summary>Agenda semanal conhecida: dia é o número de DayOfWeek (0 = domingo, D28); minuto é o
     /// momento LOCAL em minutos a partir da meia-noite, nunca UTC.</summary>
     private static readonly Migration V6 = new(6, "account-limits", @"
 ALTER TABLE accounts ADD COLUMN weekly_reset_dow INTEGER CHECK (weekly_reset_dow BETWEEN 0 AND 6);

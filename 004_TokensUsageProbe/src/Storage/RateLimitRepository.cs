@@ -3,8 +3,8 @@ using Microsoft.Data.Sqlite;
 
 namespace TokensUsage.Probe.Storage;
 
-/// <summary>Janelas de plafão por conta (monitor/09/07): transporta a leitura crua e observada do plafão, sem alhear
-/// unidades -- só cruza com o custo o feito posterior do polling (monitor/09/06).</summary>
+/// <summary>Janelas de plafão por conta: transporta a leitura crua e observada do plafão, sem alhear
+/// unidades -- só cruza com o custo o feito posterior do polling.</summary>
 public sealed record RateLimitReading(
     long AccountId,
     string Window,
@@ -76,7 +76,7 @@ public sealed class RateLimitRepository
     }
 
     /// <summary>Instante da leitura mais recente entre todas as janelas e contas, ou null se não houver nenhuma
-    /// (alimenta `janelasUpdated` no projeto, monitor/09/10).</summary>
+    /// (alimenta `janelasUpdated` no projeto).</summary>
     public async Task<DateTimeOffset?> GetLastObservedAsync(CancellationToken cancellationToken = default)
     {
         await using SqliteConnection connection = await database.OpenAsync(cancellationToken);

@@ -40,7 +40,7 @@ internal sealed class LimitsService(
     /// </summary>
     static readonly TimeSpan MaxChainLookBack = TimeSpan.FromDays(14);
 
-    /// <summary>Only Claude Code is tracked (plan §4.9).</summary>
+    /// <summary>Only Claude Code is tracked.</summary>
     static readonly string ClaudeCodeTool = DataSourceTool.ClaudeCode.ToString();
 
     /// <summary>
