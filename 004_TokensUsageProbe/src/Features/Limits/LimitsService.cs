@@ -40,7 +40,7 @@ internal sealed class LimitsService(
     /// </summary>
     static readonly TimeSpan MaxChainLookBack = TimeSpan.FromDays(14);
 
-    /// <summary>Only Claude Code is tracked (plan §4.9).</summary>
+    /// <summary>Only Claude Code is tracked.</summary>
     static readonly string ClaudeCodeTool = DataSourceTool.ClaudeCode.ToString();
 
     /// <summary>
@@ -205,7 +205,7 @@ internal sealed class LimitsService(
             long? predecessor = await queries.GetPreviousTimestampAsync(
                 from.ToUnixTimeMilliseconds(), filter, ct);
             // A predecessor five hours or more before the earliest message marks the boundary.
-            if (predecessor is null || timestamps[0] - predecessor.Value >= 18_000_000L)
+            if (predecessor is null || timestamps[0] - predecessor.Value >= FiveHourBlocks.LengthMs)
                 break;
 
             DateTimeOffset newFrom = from - ChainLookBackStep;
