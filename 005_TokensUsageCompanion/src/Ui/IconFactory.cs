@@ -44,7 +44,7 @@ public static class IconFactory
         {
             for (var x = 0; x < size; x++)
             {
-                double coverage = 0, erosionRed = 0, erosionGreen = 0, erosionBlue = 0;
+                double coverage = 0, sumRed = 0, sumGreen = 0, sumBlue = 0;
 
                 for (var sy = 0; sy < Samples; sy++)
                 {
@@ -66,11 +66,11 @@ public static class IconFactory
 
                         if (IsGlyph(state, fx, fy))
                         {
-                            erosionRed += 255; erosionGreen += 255; erosionBlue += 255;
+                            sumRed += 255; sumGreen += 255; sumBlue += 255;
                         }
                         else
                         {
-                            erosionRed += red; erosionGreen += green; erosionBlue += blue;
+                            sumRed += red; sumGreen += green; sumBlue += blue;
                         }
                     }
                 }
@@ -84,9 +84,9 @@ public static class IconFactory
 
                 // Colour is averaged only over covered samples, so edge pixels keep full colour
                 // and the fade lives in alpha alone (straight, not premultiplied).
-                buffer[offset] = (byte)Math.Round(erosionRed / coverage);
-                buffer[offset + 1] = (byte)Math.Round(erosionGreen / coverage);
-                buffer[offset + 2] = (byte)Math.Round(erosionBlue / coverage);
+                buffer[offset] = (byte)Math.Round(sumRed / coverage);
+                buffer[offset + 1] = (byte)Math.Round(sumGreen / coverage);
+                buffer[offset + 2] = (byte)Math.Round(sumBlue / coverage);
                 // Alpha is 255 × covered / 16; for example, 8 of 16 samples gives 128.
                 buffer[offset + 3] = (byte)Math.Round(255 * coverage / (Samples * Samples));
             }
@@ -107,7 +107,7 @@ public static class IconFactory
         {
             for (var x = 0; x < size; x++)
             {
-                var erosión = 0;
+                var inked = 0;
 
                 for (var sy = 0; sy < Samples; sy++)
                 {
@@ -118,12 +118,12 @@ public static class IconFactory
 
                         if (IsTemplateInk(state, fx, fy))
                         {
-                            erosión++;
+                            inked++;
                         }
                     }
                 }
 
-                buffer[(y * size + x) * 4 + 3] = (byte)Math.Round(255.0 * erosión / (Samples * Samples));
+                buffer[(y * size + x) * 4 + 3] = (byte)Math.Round(255.0 * inked / (Samples * Samples));
             }
         }
 
@@ -162,12 +162,12 @@ public static class IconFactory
         header[9] = 6;
         WriteChunk(output, "IHDR", header);
 
-        if (pixelsPerMeter is { } size)
+        if (pixelsPerMeter is { } density)
         {
             var physical = new byte[9];
 
-            BinaryPrimitives.WriteInt32BigEndian(physical.AsSpan(0, 4), size);
-            BinaryPrimitives.WriteInt32BigEndian(physical.AsSpan(4, 4), size);
+            BinaryPrimitives.WriteInt32BigEndian(physical.AsSpan(0, 4), density);
+            BinaryPrimitives.WriteInt32BigEndian(physical.AsSpan(4, 4), density);
             // Unit 1 means the density is in pixels per metre.
             physical[8] = 1;
             WriteChunk(output, "pHYs", physical);
