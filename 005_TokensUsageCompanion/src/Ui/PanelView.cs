@@ -323,7 +323,7 @@ public sealed class PanelView : UserControl
         else if (snapshot.LaunchAttempts > 0)
         {
             var attempt = Text(
-                _texts.Format("Launch_Attempting", snapshot.LaunchAttempts, 3), _palette.Body, 12,
+                _texts.Format("Launch_Attempting", snapshot.LaunchAttempts, ProbeMonitor.MaxLaunchAttempts), _palette.Body, 12,
                 name: "AttemptText");
             attempt.TextAlignment = TextAlignment.Center;
             stack.Children.Add(attempt);

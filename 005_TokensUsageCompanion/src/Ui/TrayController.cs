@@ -105,7 +105,7 @@ public sealed class TrayController : IDisposable
     /// full-colour one.</summary>
     public static byte[] IconPng(ProbeState state, bool template) =>
         template
-            ? IconFactory.CreateTemplatePng(state, 44)
+            ? IconFactory.CreateTemplatePng(state, IconFactory.TemplateSize)
             : IconFactory.CreatePng(state, 32);
 
     /// <summary>The underlying <see cref="TrayIcon"/>.</summary>
