@@ -210,7 +210,7 @@ public sealed class PanelView : UserControl
         chipStack.Children.Add(new Ellipse { Width = 7, Height = 7, Fill = new SolidColorBrush(dot), VerticalAlignment = VerticalAlignment.Center });
         chipStack.Children.Add(chipText);
 
-        var chip_ = new Border
+        var statusChip = new Border
         {
             Name = "StatusChip",
             CornerRadius = new CornerRadius(999),
@@ -222,8 +222,8 @@ public sealed class PanelView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Child = chipStack,
         };
-        grid.Children.Add(chip_);
-        Grid.SetColumn(chip_, 1);
+        grid.Children.Add(statusChip);
+        Grid.SetColumn(statusChip, 1);
         return grid;
     }
 
