@@ -9,7 +9,7 @@ namespace TokensUsage.Companion.Ui;
 /// <para>
 /// This is window appearance, not theme. It does not read
 /// <c>design_handoff/reference/</c> — that reference has no materials and no window radius.
-/// Phase 2 therefore changes only the application window; the tray panel and sign-in
+/// It therefore changes only the application window; the tray panel and sign-in
 /// dialog keep their opaque background, and a transparent background outside this window
 /// would be a correctness bug with nothing drawing behind it.
 /// </para>
