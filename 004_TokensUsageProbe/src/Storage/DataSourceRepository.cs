@@ -176,7 +176,7 @@ public sealed class DataSourceRepository
     }
 
     /// Deletes a source together with its checkpoints and binding memory. A row whose
-    /// origin is not Manual can never be deleted (AC-136) — auto sources come back on
+    /// origin is not Manual can never be deleted — auto sources come back on
     /// the next scan anyway, and a source with token events holds history the user
     /// never decided to throw away.
     public async Task<DataSourceDeleteResult> DeleteAsync(long id, CancellationToken cancellationToken = default)
