@@ -8,7 +8,7 @@ using TokensUsage.Web.Services;
 namespace TokensUsage.Web.Components;
 
 /// <summary>
-/// RF-008 — Seletor de período inline: quatro
+/// Seletor de período inline: quatro
 /// predefinições + <c>Personalizado…</c> com revelação progressiva.
 /// Lista curta de botões &ldquo;segurados&rdquo; (<c>aria-pressed</c>), sem
 /// rádio, listbox nem combobox. As predefinições <b>navegam</b>
@@ -225,9 +225,9 @@ public class PeriodSelector : ComponentBase
                 builder.AddAttribute(50, "id", "period-error");
                 builder.AddAttribute(51, "class", "field-error");
                 builder.AddAttribute(52, "role", "alert");
-                // The extra argument 366 is passed to the localizer as a format argument for the
-                // error text.
-                builder.AddContent(53, L[errorKey, 366].Value);
+                // The extra argument PeriodRange.MaxDays is passed to the localizer as a format argument
+                // for the error text.
+                builder.AddContent(53, L[errorKey, PeriodRange.MaxDays].Value);
                 builder.CloseElement();
             }
 
