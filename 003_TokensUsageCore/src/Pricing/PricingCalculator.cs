@@ -215,7 +215,7 @@ public sealed class PricingCalculator
                     components.CacheWrite5m + components.CacheWrite1h +
                     components.CacheWriteUnspecified + components.WebSearch;
 
-        // Any caveat downgrades the result; Exact means no reason was recorded.
+        // Any caveat downgrades the result; Priced means no reason was recorded.
         var status = reasons.Count == 0 ? CostStatus.Priced : CostStatus.Estimated;
         return new CostResult(status, total, components, multiplier, rateKey, reasons, version, rates);
     }
